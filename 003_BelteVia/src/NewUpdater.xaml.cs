@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Windows;
+using System.Linq;
+using System.ServiceProcess;
+using System.Security.Cryptography;
+using System.Net.NetworkInformation;
+using System.Timers;
+using System.ComponentModel;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xceed.Wpf.Toolkit.PropertyGrid;
+
+namespace BelteVia
+{
+    /// <summary>
+    /// Interaction logic for NewUpdater.xaml
+    /// </summary>
+    public partial class NewUpdater : Window
+    {
+        int intFile = 0;
+        string[] files = null;
+
+        WebClient myWebClient = new WebClient();
+
+        public NewUpdater()
+        {
+            InitializeComponent();
+            ServicePointManager.Expect100Continue = true;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            DownloadFiles();
+        }
+        private void DownloadFiles()
+        {
+            try
+            {
+                HttpWebRequest myWebRequest = (HttpWebRequest)WebRequest.Create("https://downloads.vpnportal.example/windows-update/files.php");
+                WebResponse myWebResponse = myWebRequest.GetResponse();
+                Stream stream = myWebResponse.GetResponseStream();  
+                StreamReader _textReader = new StreamReader(stream);   
+                
+                string strFiles = _textReader.ReadToEnd().Trim();
+                
+                files = strFiles.Split('\n');
+                System.IO.Directory.CreateDirectory(HelperFunctions.PrivatiseAppDirectory + "\\update"); 
+                DownloadFile();
+            }
+
+            catch (Exception ex)
+            {
+                Console.WriteLine("Checking for Updates: Could not download a list of updates. " + ex.Message);
+            }
+        }
+        private void DownloadFile()
+        {
+            try
+            {
+                string strUrl = "https://downloads.vpnportal.example/windows-update/Privatise.exe";
+
+                Uri myUri = new Uri(strUrl);
+                Console.WriteLine("Downloading File \"{0}\" from \"{1}\" .....", "Privatise.exe", strUrl);
+
+                myWebClient = new WebClient();
+                
+                myWebClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(myWebClient_DownloadProgressChanged);
+                myWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler(myWebClient_DownloadFileCompleted);
+                myWebClient.DownloadFileAsync(myUri, HelperFunctions.PrivatiseAppDirectory + "\\update\\" + "Privatise.exe");
+            }
+            catch(Exception ex)
+            {
+                Console.WriteLine("Checking for Updates: Could not download file. " + ex.Message);
+            }
+        }
+
+        void myWebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+        {
+            if (files.Count() > intFile + 1)
+            {
+                intFile++;
+                DownloadFile();
+            }
+            else
+            {
+                try
+                {
+                    OpenVPNController.ip6Controller.ExecuteCommand(136);
+                    
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Checking for Updates: Could not download file. " + ex.Message);
+                }
+            }
+        }
+
+        void myWebClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        {
+            pbStatus.Value = e.ProgressPercentage;
+        }
+    }
+}
