@@ -10,6 +10,7 @@ using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
+using PrivatiseHelper;
 
 namespace IP6Controller
 {
