@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using BelteVia.PrivatiseServerAPI;
 using System;
 using System.Linq;
 using System.Management;

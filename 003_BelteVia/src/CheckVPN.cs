@@ -21,13 +21,13 @@ namespace BelteVia
                 reconnectingState = true;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    MainWindow.AppWindow.OpenVPNConnectingGUI(showNotification: false);
+                    MainWindow.AppWindow.OpenVPNConnectingGUI(false);
                 });
             }
             if (!s.Contains("CONNECTED") && !s.Contains("RECONNECTING") && !s.Contains("ASSIGN_IP") && !s.Contains("AUTH") && !s.Contains("GET_CONFIG") && !s.Contains("WAIT"))
             {
                 PrivatiseLog.Write("OpenVPN disconnected in CheckVPN");
-                OpenVPNController.stopOpenVPN(status: false, reconnect: false);
+                OpenVPNController.stopOpenVPN(false, false);
                 PrivatiseLog.Write("OpenVPN disconnected: " + s);
                 Application.Current.Dispatcher.Invoke(() =>    
                 {

@@ -10,7 +10,6 @@ using System.Timers;
 using System.ComponentModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Xceed.Wpf.Toolkit.PropertyGrid;
 
 namespace BelteVia
 {

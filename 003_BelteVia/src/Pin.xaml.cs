@@ -11,7 +11,6 @@ using System.Threading;
 using Newtonsoft.Json;
 using System.Security.Principal;
 using System.Windows.Forms;
-using ApplicationExitEventArgs = System.Windows.ApplicationExitEventArgs;
 using Application = System.Windows.Application;
 
 namespace BelteVia
