@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BelteVia;
 using Xunit;
 
@@ -58,7 +59,7 @@ namespace Privatise.Tests
         }
 
         [Fact]
-        public void AnAddressInsideATrustedRangeMarksTheNetworkTrusted()
+        public async Task AnAddressInsideATrustedRangeMarksTheNetworkTrusted()
         {
             HelperFunctions.checkTrusted = false;
             OpenVPNController.VpnOn = false;
@@ -76,7 +77,8 @@ namespace Privatise.Tests
 
             // Without an answer the check must still end, untrusted, rather than wait forever.
             portal.Answers.Remove("current-ip");
-            Assert.True(System.Threading.Tasks.Task.Run(() => CheckNetwork.checkNetworks()).Wait(30000));
+            Task check = Task.Run(() => CheckNetwork.checkNetworks());
+            Assert.Same(check, await Task.WhenAny(check, Task.Delay(30000)));
             Assert.False(CheckNetwork.trusted);
         }
 
