@@ -85,6 +85,8 @@ namespace BelteVia
                     {
                         var jsonData = await httpClient.GetStringAsync(url);
                         Console.WriteLine(jsonData);
+                        // EnterPin shows the address the PIN went to.
+                        HelperFunctions.pinEmail = email;
 
                         //what to do when success
                         Application.Current.Dispatcher.Invoke(new Action(() =>
