@@ -72,6 +72,7 @@ namespace IP6Controller
                     cmdInfo.Arguments = "/C taskkill /IM Privatise.exe /F /T";
                     p.StartInfo = cmdInfo;
                     p.Start();
+                    p.WaitForExit();
                     ProcessExtensions.StartProcessAsCurrentUser("\"C:" + @"\Program Files\Privatise\Privatise.exe" + "\"");
                 }
                     catch (Exception e) 
@@ -94,6 +95,7 @@ namespace IP6Controller
                         cmdInfo.Arguments = "/C taskkill /F /T /IM Privatise.exe";
                         p.StartInfo = cmdInfo;
                         p.Start();
+                        p.WaitForExit();
                     ProcessExtensions.StartProcessAsCurrentUser("\"C:" + @"\Program Files\Privatise\Privatise.exe" + "\"");
                 }
                     catch (Exception e) 
@@ -270,7 +272,7 @@ namespace IP6Controller
 
                             System.IO.File.WriteAllText(localPath + @"\cgm3.txt", error2);
                         } 
-                            catch { PrivatiseLog.Write("Something went wrong with opening CMD"); }
+                            catch { PrivatiseLog.Write("Something went wrong with opening CMD"); break; }
 
                         staticIP = System.IO.File.ReadLines(localPath + @"\cgm3.txt").First();
                         string new_gate = System.IO.File.ReadLines(localPath + @"\nasGateway.txt").First();
@@ -505,7 +507,7 @@ namespace IP6Controller
                     try
                     {
                         PrivatiseLog.Write("PrivatiseWG adding Keys");
-                        PrivatiseLog.Write("/c wg genkey > \"" + localPath + @"\wireguard_private.key" + "\"" + " | type \"" + localPath + @"\wireguard_private.key" + "\"" + " | wg pubkey > \"" + localPath + @"\wireguard_public.key" + "\"");
+                        PrivatiseLog.Write("/c wg genkey > \"" + localPath + @"\wireguard_private.key" + "\"" + " && type \"" + localPath + @"\wireguard_private.key" + "\"" + " | wg pubkey > \"" + localPath + @"\wireguard_public.key" + "\"");
                         Process p = new Process();
                         // Redirect the output stream of the child process.                  
                         ProcessStartInfo cmdInfo = new ProcessStartInfo();
@@ -514,7 +516,7 @@ namespace IP6Controller
                         cmdInfo.Verb = "runas";
                         cmdInfo.RedirectStandardOutput = true;
                         cmdInfo.FileName = "CMD.exe";
-                        cmdInfo.Arguments = "/c wg genkey > \"" + localPath + @"\wireguard_private.key" + "\"" + " | type \"" + localPath + @"\wireguard_private.key" + "\"" + " | wg pubkey > \"" + localPath + @"\wireguard_public.key" + "\"";
+                        cmdInfo.Arguments = "/c wg genkey > \"" + localPath + @"\wireguard_private.key" + "\"" + " && type \"" + localPath + @"\wireguard_private.key" + "\"" + " | wg pubkey > \"" + localPath + @"\wireguard_public.key" + "\"";
                         p.StartInfo = cmdInfo;
                         p.Start();
                         p.WaitForExit();
@@ -713,7 +715,7 @@ namespace IP6Controller
                         cmdInfo10.Verb = "runas";
                         cmdInfo10.RedirectStandardOutput = true;
                         cmdInfo10.FileName = "CMD.exe";
-                        cmdInfo10.Arguments = "/C taskkill / F / FI \"SERVICES eq PrivatiseService\"";
+                        cmdInfo10.Arguments = "/C taskkill /F /FI \"SERVICES eq PrivatiseService\"";
                         p.StartInfo = cmdInfo10;
                         p.Start();
                         p.WaitForExit();
@@ -745,7 +747,7 @@ namespace IP6Controller
                 case 148:
                     try
                     {
-                        File.Copy(localPath + @"\username.txt", @"C:\Program Files\Privatise\username.txt");
+                        File.Copy(localPath + @"\username.txt", @"C:\Program Files\Privatise\username.txt", true);
                     }
                     catch (Exception e)
                     {

@@ -18,7 +18,7 @@ namespace PrivatiseHelper
             string strAppPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Privatise";
             string strhostAppPath = programfiles + "\\Privatise";
 
-            strLogFile = strUpdatePath + @"..\PrivatiseUpdate.log";
+            strLogFile = strUpdatePath + @"\..\PrivatiseUpdate.log";
 
             try
             {
@@ -29,6 +29,7 @@ namespace PrivatiseHelper
                     if(process.ProcessName == "Privatise.exe" || process.ProcessName == "Privatise" || process.ProcessName == "Privatise Business VPN")
                     {
                         process.Kill();
+                        process.WaitForExit();
                         System.Windows.Forms.Application.DoEvents();
                         PrivatiseLog.Write("UPDATE 505: Application Terminated");
                     }

@@ -20,6 +20,8 @@ namespace BelteVia
         /// so it opens where the previous window was hidden. Each way out of this window writes the
         /// position back before hiding.
         /// </summary>
+        private static Thread ConnectedThread;
+        private static Thread WindowIconThread;
         public About()
         {
             // Remember the window position
@@ -51,12 +53,21 @@ namespace BelteVia
             // Setting Icon
             this.Icon = MainWindow.AppWindow.Icon;
 
-            Thread ConnectedThread = new Thread(checkVPNOn);
-            ConnectedThread.Start();
+            // One pair of loops serves every About window, since both update AppWindow; as
+            // background threads they end with the process.
+            if (ConnectedThread == null || !ConnectedThread.IsAlive)
+            {
+                ConnectedThread = new Thread(checkVPNOn);
+                ConnectedThread.IsBackground = true;
+                ConnectedThread.Start();
+            }
 
-            Thread WindowIconThread = new Thread(setIcon);
-            WindowIconThread.IsBackground = true;
-            WindowIconThread.Start();
+            if (WindowIconThread == null || !WindowIconThread.IsAlive)
+            {
+                WindowIconThread = new Thread(setIcon);
+                WindowIconThread.IsBackground = true;
+                WindowIconThread.Start();
+            }
 
         }
 
@@ -192,8 +203,8 @@ namespace BelteVia
             HelperFunctions.largeLogoImage = MainWindow.AppWindow.largeLogo.Source.ToString();
             Console.WriteLine(HelperFunctions.largeLogoImage);
             this.Hide();
-            // A new About is built on each click, which replaces AppWindow and starts two more
-            // threads.
+            // A new About is built on each click, which replaces AppWindow; the running loops
+            // follow it.
             About About_Dialog = new About();
             About_Dialog.Show();
         }

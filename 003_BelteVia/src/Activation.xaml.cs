@@ -83,8 +83,8 @@ namespace BelteVia
                 }
 
 
-                // Only the success path re-enables the button and changes the text. The catch only
-                // logs, so after a failure the button stays disabled and "Sending..." stays shown.
+                // Both paths re-enable the button and change the text, so a failed send can be
+                // tried again.
                 sendActivationLink.IsEnabled = true;
 
                 loading.Text = "Install Link Sent.";
@@ -92,6 +92,8 @@ namespace BelteVia
             catch (Exception ex)
             {
                 PrivatiseLog.Write("Something went wrong when getting license info: " + ex?.ToString());
+                sendActivationLink.IsEnabled = true;
+                loading.Text = "Install Link could not be sent. Please try again.";
             }
 
 

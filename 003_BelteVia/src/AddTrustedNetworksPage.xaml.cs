@@ -27,6 +27,7 @@ namespace BelteVia
         Collection<string> NetworkDetails = new Collection<string>();
 
         public static AddTrustedNetworksPage AppWindow;
+        private static Thread iconThread;
 
         public void getSSID()
         {
@@ -71,7 +72,7 @@ namespace BelteVia
             }
             catch
             {
-                if (new FileInfo(HelperFunctions.PrivatiseAppDirectory + "\\cgm.txt").Length > 0)
+                if (File.Exists(HelperFunctions.PrivatiseAppDirectory + "\\cgm.txt") && new FileInfo(HelperFunctions.PrivatiseAppDirectory + "\\cgm.txt").Length > 0)
                 {
                     //file exists - read mac from file
                     string macRetrieve = File.ReadAllText(HelperFunctions.PrivatiseAppDirectory + "\\cgm.txt");
@@ -87,6 +88,8 @@ namespace BelteVia
         public AddTrustedNetworksPage()
         {
             Rect workingArea = SystemParameters.WorkArea;
+            // Width and Height come from the XAML, so they are read after it is loaded.
+            InitializeComponent();
 
              // -10000 marks "no stored position", so the first window opens at the bottom-right of
              // the work area. Later windows reuse the position saved in HelperFunctions.
@@ -103,7 +106,6 @@ namespace BelteVia
                 Top = HelperFunctions.topLocation;
             }
             
-            InitializeComponent();
             lvDataBinding.Items.Clear();
 
             // The static reference is what setIcon updates, so the most recently constructed page
@@ -111,9 +113,13 @@ namespace BelteVia
             AppWindow = this;
 
             // This is a background thread so it cannot keep the process alive after the UI closes.
-            Thread loop = new Thread(setIcon);
-            loop.IsBackground = true;
-            loop.Start();
+            // One loop serves every page, since it updates AppWindow.
+            if (iconThread == null || !iconThread.IsAlive)
+            {
+                iconThread = new Thread(setIcon);
+                iconThread.IsBackground = true;
+                iconThread.Start();
+            }
             getSSID();
             // This is called on the UI thread, so the row is added and selected before the
             // constructor returns. The selection matters because the Add handler refuses to act
@@ -249,14 +255,14 @@ namespace BelteVia
             {
                 string macPath = HelperFunctions.PrivatiseAppDirectory + "\\tmacs.txt";
                 StringCollection stringCollection;
-                // This loop only ever sets wifiEnabled to true, never back to false. Any up
-                // interface other than loopback or Ethernet counts as wireless.
+                // This loop only ever sets wifiEnabled to true, never back to false. Only an up
+                // Wireless80211 interface counts as wireless.
                 foreach (NetworkInterface netInterfaces in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (netInterfaces.OperationalStatus == OperationalStatus.Up)
                     {
                         Console.WriteLine(netInterfaces.NetworkInterfaceType.ToString());
-                        if (netInterfaces.NetworkInterfaceType.ToString() != "Loopback" && netInterfaces.NetworkInterfaceType.ToString() != "Ethernet")
+                        if (netInterfaces.NetworkInterfaceType.ToString() == "Wireless80211")
                         {
                             CheckNetwork.wifiEnabled = true;
                         }
@@ -284,7 +290,7 @@ namespace BelteVia
                     }
                     Console.WriteLine("ADDING ETHERNET");
                     // This is a substring test on the whole file text, not a per-line comparison.
-                    if (File.ReadAllText(HelperFunctions.PrivatiseAppDirectory+ "\\tmacs.txt").Contains(_default.BSSID))
+                    if (File.Exists(macPath) && File.ReadAllText(macPath).Contains(_default.BSSID))
                     {
                         MessageBoxResult result = Xceed.Wpf.Toolkit.MessageBox.Show("This network is already trusted.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
@@ -319,7 +325,7 @@ namespace BelteVia
                 {
                     foreach (var netDets in HelperFunctions.globalTrustedNetworks)
                     {
-                        if (netDets.bssid.ToString() == _default.BSSID)
+                        if (_default != null && netDets.bssid.ToString() == _default.BSSID)
                         {
                             exists = true;
                         }
@@ -342,7 +348,7 @@ namespace BelteVia
                     }
                 }
                 Console.WriteLine("test");
-                if (lvDataBinding.SelectedItems.Count > 0)
+                if (lvDataBinding.SelectedItems.Count > 0 && _default != null)
                 {
                     Console.WriteLine("more than one selected");
                     if (!exists)
@@ -383,8 +389,9 @@ namespace BelteVia
             catch (Exception ex)
             {
                 // Every failure in this handler, including file or settings errors, is logged and
-                // otherwise ignored.
+                // shown to the user.
                 PrivatiseLog.Write("Something went wrong addeing Trusted Network: " + ex);
+                Xceed.Wpf.Toolkit.MessageBox.Show("The network could not be added to Trusted Networks.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
         

@@ -34,7 +34,6 @@ namespace BelteVia
             foreach (Process process in anotherInstance)
             {
                 if (process.SessionId == currentSessionId && anotherInstance.Length > 1) isActive = true;
-                else isActive = false;
             }
             return isActive;
         }
@@ -260,10 +259,13 @@ namespace BelteVia
                 }
                 else
                 {
-                    // If the service is in a pending state, this waits until it reaches Stopped
-                    // before starting it.
-                    ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped);
-                    ip6Controller.Start(OpenVPNController.argArray);
+                    // A stopping service is waited on (up to 30 seconds) until Stopped before it is
+                    // started; a starting one only until Running.
+                    if (ip6Controller.Status != ServiceControllerStatus.StartPending)
+                    {
+                        ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        ip6Controller.Start(OpenVPNController.argArray);
+                    }
                     ip6Controller.WaitForStatus(ServiceControllerStatus.Running);
                     ip6Controller.ExecuteCommand(129);
                 }
@@ -274,7 +276,10 @@ namespace BelteVia
                 BelteVia.Properties.Settings.Default.Save();
                 BelteVia.Properties.Settings.Default.Reload();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                PrivatiseLog.Write("error starting the IPv6 service: " + ex);
+            }
 
             // windows start 
             string windowsUser = System.Security.Principal.WindowsIdentity.GetCurrent().Name;

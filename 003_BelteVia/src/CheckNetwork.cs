@@ -94,9 +94,9 @@ namespace BelteVia
                 {
                     if (n.OperationalStatus == OperationalStatus.Up)
                     {
-                        // Any up adapter that is not Loopback or Ethernet counts as Wi-Fi, not
-                        // only Wireless80211.
-                        if (n.NetworkInterfaceType.ToString() != "Loopback" && n.NetworkInterfaceType.ToString() != "Ethernet")
+                        // Only an up Wireless80211 adapter counts as Wi-Fi; tunnels and other
+                        // virtual adapters leave a wired machine on the wired check.
+                        if (n.NetworkInterfaceType.ToString() == "Wireless80211")
                         {
                             wifiEnabled = true;
                         }
@@ -255,12 +255,12 @@ namespace BelteVia
                 ETHERNET = true;
                 Console.WriteLine("ETHERNET*****: " + ETHERNET.ToString());
 
-                // Any exception from here on is swallowed; trusted stays false and the tunnel is
+                // Any exception from here on is logged; trusted stays false and the tunnel is
                 // left as it is.
                 try {
                 if (OpenVPNController.ip6Controller.Status == ServiceControllerStatus.Running)
                 {
-                    // WaitForStatus without a timeout blocks until the status is reached.
+                    OpenVPNController.ip6Controller.Stop();
                     OpenVPNController.ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped);
                     OpenVPNController.ip6Controller.Start(OpenVPNController.argArray);
                     OpenVPNController.ip6Controller.WaitForStatus(ServiceControllerStatus.Running);
@@ -270,8 +270,11 @@ namespace BelteVia
                 }
                 else
                 {
-                    OpenVPNController.ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped);
-                    OpenVPNController.ip6Controller.Start(OpenVPNController.argArray);
+                    if (OpenVPNController.ip6Controller.Status != ServiceControllerStatus.StartPending)
+                    {
+                        OpenVPNController.ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        OpenVPNController.ip6Controller.Start(OpenVPNController.argArray);
+                    }
                     OpenVPNController.ip6Controller.WaitForStatus(ServiceControllerStatus.Running);
 
                     OpenVPNController.ip6Controller.ExecuteCommand(132);
@@ -280,7 +283,7 @@ namespace BelteVia
 
 
                     string path = PrivatiseAppDirectory + "\\cgm.txt";
-                string tfile = File.ReadAllText(path);
+                string tfile = File.Exists(path) ? File.ReadAllText(path) : "";
                 // Dashes are removed, so "AA-BB-CC" becomes "AABBCC" before comparison.
                 string tfileR = tfile.Replace("-", string.Empty);
                 Console.WriteLine("TEXT!!" + tfileR);
@@ -296,7 +299,7 @@ namespace BelteVia
                     }
 
                     // Same override rules as the Wi-Fi path, plus an unchanged identifier keeps an
-                    // override active.
+                    // override active. The identifier is recorded for the next check.
                     if (lastBSSID == null || lastBSSID == "")
                     {
                         lastBSSID = tfileR; 
@@ -318,6 +321,7 @@ namespace BelteVia
                             Console.WriteLine(unTrustedConnect + " UTConnect");
                         }
                 }
+                    lastBSSID = tfileR;
 
                 }
                 else
@@ -386,7 +390,10 @@ namespace BelteVia
 
                     }
                 }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        PrivatiseLog.Write("something went wrong with the ethernet check " + e);
+                    }
                 }
 
             

@@ -41,24 +41,25 @@ namespace BelteVia
                     HelperFunctions.ETHERNET = false;
                     wifiEnabled = false;
                     unTrustedConnect = true;
-                    // Wireless is detected by exclusion: any adapter that is up and whose type is
-                    // neither Loopback nor Ethernet sets wifiEnabled.
+                    // Any Wireless80211 adapter that is up sets wifiEnabled; tunnels and other
+                    // virtual adapters do not.
                     foreach (var item in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
                     {
                         if (item.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up)
                         {
-                            if (item.NetworkInterfaceType.ToString() != "Loopback" && item.NetworkInterfaceType.ToString() != "Ethernet")
+                            if (item.NetworkInterfaceType.ToString() == "Wireless80211")
                             {
                                 wifiEnabled = true;
                                 Console.WriteLine("WIFI ENABLED IS ON");
                             }
                         }
                     }
-                    // break leaves the while loop, so after a wired-only pass this method returns.
+                    // A wired-only pass skips the wireless check and polls again after the interval.
                     if (wifiEnabled == false)
                     {
                         CheckNetwork.runEthernetCheck();
-                        break;
+                        Thread.Sleep(3000);
+                        continue;
                     }
 
                 }
@@ -169,10 +170,11 @@ namespace BelteVia
                         }
                     }
                 }
-                catch
+                catch (Exception x)
                 {
-                    // Any failure in the wireless pass comes here; the wired check runs only if
-                    // querying the WLAN interfaces throws again.
+                    // Any failure in the wireless pass comes here and is logged; the wired check
+                    // runs only if querying the WLAN interfaces throws again.
+                    PrivatiseLog.Write("something went wrong with the wireless check " + x.ToString());
                     try
                     {
                         var wlanClient = new WlanApi();
@@ -198,10 +200,10 @@ namespace BelteVia
         public static void NetworkListen()
         {
 
+            // Removed first so each pass leaves exactly one handler subscribed.
+            NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(AddressChangedCallback);
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(AddressChangedCallback);
-            Console.WriteLine("Listening for address changes. Press any key to exit.");
-
-            Console.ReadLine();
+            Console.WriteLine("Listening for address changes.");
         }
 
         public static void AddressChangedCallback(object sender, EventArgs e)
@@ -221,7 +223,7 @@ namespace BelteVia
         /// <summary>
         /// Runs only when HelperFunctions.internetOn is set. The wired network is identified by the
         /// text of cgm.txt and matched against tmacs.txt and the global "ethernet" entries; any
-        /// exception ends the check silently.
+        /// exception ends the check and is logged.
         /// </summary>
         public static void runEthernetCheck()
         {
@@ -234,16 +236,19 @@ namespace BelteVia
                 try
                 {
                     // The custom command is sent only once the service is Running; otherwise it
-                    // waits for Stopped, starts it with argArray and waits for Running.
-                    // WaitForStatus without a timeout blocks until the state is reached.
+                    // waits up to 30 seconds for Stopped, starts it with argArray and waits for
+                    // Running. A service that is already starting is only waited on.
                     if (OpenVPNController.ip6Controller.Status == ServiceControllerStatus.Running)
                     {
                         OpenVPNController.ip6Controller.ExecuteCommand(132);
                     }
                     else
                     {
-                        OpenVPNController.ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped);
-                        OpenVPNController.ip6Controller.Start(OpenVPNController.argArray);
+                        if (OpenVPNController.ip6Controller.Status != ServiceControllerStatus.StartPending)
+                        {
+                            OpenVPNController.ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                            OpenVPNController.ip6Controller.Start(OpenVPNController.argArray);
+                        }
                         OpenVPNController.ip6Controller.WaitForStatus(ServiceControllerStatus.Running);
                         OpenVPNController.ip6Controller.ExecuteCommand(132);
 
@@ -255,8 +260,8 @@ namespace BelteVia
                     Console.WriteLine("lastbssid: " + lastBSSID);
                     Console.WriteLine("HelperFunctions.overrideTrusted: " + HelperFunctions.overrideTrusted.ToString());
 
-                    // Unlike the wireless path, a changed value leaves both lastBSSID and
-                    // overrideTrusted as they are.
+                    // As on the wireless path, a changed value clears overrideTrusted, and the
+                    // value is recorded for the next pass.
                     if (lastBSSID == null || lastBSSID == "")
                     {
                         lastBSSID = bssids;
@@ -276,6 +281,11 @@ namespace BelteVia
                             }
                         }
                     }
+                    else
+                    {
+                        HelperFunctions.overrideTrusted = false;
+                    }
+                    lastBSSID = bssids;
 
                     Console.WriteLine("HelperFunctions.overrideTrusted: " + HelperFunctions.overrideTrusted.ToString());
 
@@ -355,9 +365,9 @@ namespace BelteVia
                     }
 
                 }
-                catch
+                catch (Exception x)
                 {
-
+                    PrivatiseLog.Write("something went wrong with the ethernet check " + x.ToString());
                 }
             }
 

@@ -24,7 +24,7 @@ namespace BelteVia
                     MainWindow.AppWindow.OpenVPNConnectingGUI(false);
                 });
             }
-            if (!s.Contains("CONNECTED") && !s.Contains("RECONNECTING") && !s.Contains("ASSIGN_IP") && !s.Contains("AUTH") && !s.Contains("GET_CONFIG") && !s.Contains("WAIT"))
+            if (!s.Contains("CONNECTED") && !s.Contains("CONNECTING") && !s.Contains("RESOLVE") && !s.Contains("TCP_CONNECT") && !s.Contains("ADD_ROUTES") && !s.Contains("ASSIGN_IP") && !s.Contains("AUTH") && !s.Contains("GET_CONFIG") && !s.Contains("WAIT"))
             {
                 PrivatiseLog.Write("OpenVPN disconnected in CheckVPN");
                 OpenVPNController.stopOpenVPN(false, false);

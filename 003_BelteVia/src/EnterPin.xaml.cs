@@ -145,6 +145,8 @@ namespace BelteVia
            catch(Exception ex)
             {
                 PrivatiseLog.Write("Error: Something went wrong on startup: " + ex?.ToString());
+                error.Text = "Something went wrong on startup, please try again.";
+                error.Visibility = Visibility.Visible;
             }
 
         }

@@ -216,9 +216,10 @@ namespace BelteVia
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapImage));
                 enc.Save(outStream);
-                System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream);
-
-                return new System.Drawing.Bitmap(bitmap);
+                using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream))
+                {
+                    return new System.Drawing.Bitmap(bitmap);
+                }
             }
         }
         /// <summary>
@@ -575,7 +576,16 @@ namespace BelteVia
                 Console.WriteLine(connectionStatus);
                 if (ServerList.dedicatedServer)
                 {
-                    await Task.Run(() => OpenVPNController.startOpenVPN(ServerList.bestServer.ip.ToString(), false, false, false));
+                    try
+                    {
+                        await Task.Run(() => OpenVPNController.startOpenVPN(ServerList.bestServer.ip.ToString(), false, false, false));
+                    }
+                    catch(Exception ex)
+                    {
+                        PrivatiseLog.Write("Something went wrong getting servers: " + ex);
+                        OpenVPNController.stopOpenVPN(false, false);
+                        return;
+                    }
                 }
                 else if(country != null && !defaultServer)
                 {
@@ -638,9 +648,17 @@ namespace BelteVia
                 // being disconnected. The stop is awaited first so the two runs never overlap.
                 if (HelperFunctions.control)
                 {
-                    await Task.Run(() => OpenVPNController.stopOpenVPN(false, false));
+                    try
+                    {
+                        await Task.Run(() => OpenVPNController.stopOpenVPN(false, false));
 
-                    await Task.Run(() => OpenVPNController.startOpenVPN(ServerList.bestServer.ip.ToString(), false, false, false));
+                        await Task.Run(() => OpenVPNController.startOpenVPN(ServerList.bestServer.ip.ToString(), false, false, false));
+                    }
+                    catch(Exception ex)
+                    {
+                        PrivatiseLog.Write("Something went wrong restarting the connection: " + ex);
+                        OpenVPNController.stopOpenVPN(false, false);
+                    }
                     return;
                 }
 

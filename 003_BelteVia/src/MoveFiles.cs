@@ -41,7 +41,7 @@ namespace BelteVia
                 if (!File.Exists(strDest + res))
                     File.Copy(strSource + res, strDest + res); 
             }
-            catch { }
+            catch (Exception e) { PrivatiseLog.Write("problem moving openvpn.exe" + e); }
             try 
             {
                 res = "\\tmacs.txt";
@@ -50,7 +50,7 @@ namespace BelteVia
                 if (!File.Exists(strDest + res))
                     using (File.Create(strDest + res)) { }
             }
-            catch { }
+            catch (Exception e) { PrivatiseLog.Write("problem creating tmacs.txt" + e); }
             try
             {
                 res = "\\onStart.bat";
@@ -249,21 +249,25 @@ namespace BelteVia
             using (FileStream fileStream = new FileStream(outputFilePath,
                 System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
             {
-                FileStream inputStream = new FileStream(inputFilePath,
-                    System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
-                // Setting the length first cuts off leftover bytes from a longer old output. For
-                // example, a 10 MB output overwritten with a 3 MB input ends at 3 MB.
-                fileStream.SetLength(inputStream.Length);
-
-                int bytesRead = -1;
-                byte[] bytes = new byte[bufferSize];
-
-                // Read returns 0 only at the end and may return less than a full buffer, so only
-                // bytesRead bytes are written. For example, 3.5 MiB takes three full reads and one
-                // 0.5 MiB read.
-                while ((bytesRead = inputStream.Read(bytes, 0, bufferSize)) > 0)
+                // The input is only read and is closed at the end; a missing input throws before
+                // the output's content is changed.
+                using (FileStream inputStream = new FileStream(inputFilePath,
+                    System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
                 {
-                    fileStream.Write(bytes, 0, bytesRead);
+                    // Setting the length first cuts off leftover bytes from a longer old output. For
+                    // example, a 10 MB output overwritten with a 3 MB input ends at 3 MB.
+                    fileStream.SetLength(inputStream.Length);
+
+                    int bytesRead = -1;
+                    byte[] bytes = new byte[bufferSize];
+
+                    // Read returns 0 only at the end and may return less than a full buffer, so only
+                    // bytesRead bytes are written. For example, 3.5 MiB takes three full reads and one
+                    // 0.5 MiB read.
+                    while ((bytesRead = inputStream.Read(bytes, 0, bufferSize)) > 0)
+                    {
+                        fileStream.Write(bytes, 0, bytesRead);
+                    }
                 }
             }
         }

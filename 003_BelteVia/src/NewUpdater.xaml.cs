@@ -35,11 +35,13 @@ namespace BelteVia
             try
             {
                 HttpWebRequest myWebRequest = (HttpWebRequest)WebRequest.Create("https://downloads.vpnportal.example/windows-update/files.php");
-                WebResponse myWebResponse = myWebRequest.GetResponse();
-                Stream stream = myWebResponse.GetResponseStream();  
-                StreamReader _textReader = new StreamReader(stream);   
-                
-                string strFiles = _textReader.ReadToEnd().Trim();
+                string strFiles;
+                using (WebResponse myWebResponse = myWebRequest.GetResponse())
+                using (Stream stream = myWebResponse.GetResponseStream())
+                using (StreamReader _textReader = new StreamReader(stream))
+                {
+                    strFiles = _textReader.ReadToEnd().Trim();
+                }
                 
                 files = strFiles.Split('\n');
                 System.IO.Directory.CreateDirectory(HelperFunctions.PrivatiseAppDirectory + "\\update"); 
@@ -48,23 +50,27 @@ namespace BelteVia
 
             catch (Exception ex)
             {
-                Console.WriteLine("Checking for Updates: Could not download a list of updates. " + ex.Message);
+                PrivatiseLog.Write("Checking for Updates: Could not download a list of updates. " + ex.Message);
+                Close();
             }
         }
         private void DownloadFile()
         {
             try
             {
-                string strUrl = "https://downloads.vpnportal.example/windows-update/Privatise.exe";
+                // Each name in the list is fetched in turn and kept in the update folder.
+                string currentFile = Path.GetFileName(files[intFile].Trim());
+                string strUrl = "https://downloads.vpnportal.example/windows-update/" + currentFile;
 
                 Uri myUri = new Uri(strUrl);
-                Console.WriteLine("Downloading File \"{0}\" from \"{1}\" .....", "Privatise.exe", strUrl);
+                Console.WriteLine("Downloading File \"{0}\" from \"{1}\" .....", currentFile, strUrl);
 
+                myWebClient.Dispose();
                 myWebClient = new WebClient();
                 
                 myWebClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(myWebClient_DownloadProgressChanged);
                 myWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler(myWebClient_DownloadFileCompleted);
-                myWebClient.DownloadFileAsync(myUri, HelperFunctions.PrivatiseAppDirectory + "\\update\\" + "Privatise.exe");
+                myWebClient.DownloadFileAsync(myUri, HelperFunctions.PrivatiseAppDirectory + "\\update\\" + currentFile);
             }
             catch(Exception ex)
             {
@@ -74,6 +80,13 @@ namespace BelteVia
 
         void myWebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            // A failed or cancelled download ends the update before anything is installed.
+            if (e.Error != null || e.Cancelled)
+            {
+                PrivatiseLog.Write("Checking for Updates: Could not download file. " + e.Error?.Message);
+                Close();
+                return;
+            }
             if (files.Count() > intFile + 1)
             {
                 intFile++;

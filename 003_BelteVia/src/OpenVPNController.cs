@@ -127,10 +127,13 @@ namespace BelteVia
                 }
                 else
                 {
-                    // Any state other than Running waits, with no timeout, for Stopped before the
-                    // IPv6 service is started with argArray.
-                    ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped);
-                    ip6Controller.Start(argArray);
+                    // A service that is already starting is waited on until Running; any other
+                    // state waits up to 30 seconds for Stopped before it is started with argArray.
+                    if (ip6Controller.Status != ServiceControllerStatus.StartPending)
+                    {
+                        ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        ip6Controller.Start(argArray);
+                    }
                     ip6Controller.WaitForStatus(ServiceControllerStatus.Running);
                 }
                 // These values are kept in statics because connectToManagementInterface and
@@ -396,6 +399,7 @@ namespace BelteVia
                         PrivatiseLog.Write("Error connecting to OpenVPN Service: " + e);
                         stopOpenVPN();
                         startingOpenVPN = false;
+                        return;
                     }
                     PrivatiseLog.Write("OpenVPN service started successfully");
                     
@@ -438,7 +442,6 @@ namespace BelteVia
                             ip6Controller.ExecuteCommand(134);
                         });
                     }
-                    VpnOn = true;
                     startingOpenVPN = false;
             }
         }
@@ -504,14 +507,16 @@ namespace BelteVia
                     PrivatiseLog.Write("Something went wrong adding keys");
                     y += 1;
                 }
-                // Clears the wireguard flag so later connects take the OpenVPN path, and reloads
-                // the server list.
+                // Clears the wireguard flag so later connects take the OpenVPN path, stops this
+                // start and reloads the server list.
                 if (HelperFunctions.wireguardKeysReady == false)
                 {
                     PrivatiseLog.Write("public key can't be added to wireguard using OpenVPN instead");
                     HelperFunctions.wireguard = false;
                     startingOpenVPN = false;
+                    stopWireGuard();
                     ServerList.getServerList(false);
+                    return;
                 }
 
 
@@ -535,6 +540,7 @@ namespace BelteVia
                 // Up to three checks, 2 seconds apart. Any output from wg on stderr or stdout
                 // counts as a live tunnel. Setting i to 3 (or 4 after the increment) ends the
                 // loop.
+                bool tunnelUp = false;
                 for (int i = 0; i < 3; )
                 {
                     try
@@ -584,6 +590,7 @@ namespace BelteVia
                         {
                             MainWindow.AppWindow.setMainButtonSuccess();
                         });
+                        tunnelUp = true;
                         i = 3;
                     } else
                     {
@@ -593,11 +600,18 @@ namespace BelteVia
                             {
                                 MainWindow.AppWindow.setMainButtonSuccess();
                             });
+                            tunnelUp = true;
                             i = 3;
                         }
                         i += 1;
                         Thread.Sleep(2000);
                     }
+                }
+                if (!tunnelUp)
+                {
+                    PrivatiseLog.Write("Privatise over WireGuard did not come up");
+                    stopWireGuard();
+                    return;
                 }
                 PrivatiseLog.Write("Initiated Privatise over WireGuard Connection: ");
                 VpnOn = true;
@@ -617,7 +631,7 @@ namespace BelteVia
                 startingOpenVPN = false;
                 PrivatiseLog.Write("Problem starting Privatise Guard: " + e);
             }
-            // Sent whether or not the start above succeeded.
+            // Sent after a tunnel came up or the start threw; the returns above skip it.
             try
             {
                 PrivatiseLog.Write("stopping IP6");
@@ -652,8 +666,11 @@ namespace BelteVia
                 }
                 else
                 {
-                    ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped);
-                    ip6Controller.Start(argArray);
+                    if (ip6Controller.Status != ServiceControllerStatus.StartPending)
+                    {
+                        ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        ip6Controller.Start(argArray);
+                    }
                     ip6Controller.WaitForStatus(ServiceControllerStatus.Running);
                 }
                 ip6Controller.ExecuteCommand(140);
@@ -734,7 +751,8 @@ namespace BelteVia
 
                 PrivatiseLog.Write("Connecting to OpenVPN");
                 // After a wake-up, the start is retried up to two more times, 2 seconds apart, by
-                // re-entering startOpenVPN with wakeUp true. The third failure stops the tunnel,
+                // re-entering startOpenVPN with wakeUp true, which reports its own result. The
+                // third failure stops the tunnel,
                 // asks the user to check connectivity and resets wakeUpTries.
                 if (getResult == false && fromWakeUp == true)
                 {
@@ -743,6 +761,7 @@ namespace BelteVia
                             wakeUpTries++;
                             System.Threading.Thread.Sleep(2000);
                             startOpenVPN(ServerList.bestServer.ip, false, false, true);
+                            return;
                         } else
                         {
                             Application.Current.Dispatcher.Invoke(() =>
@@ -909,8 +928,15 @@ namespace BelteVia
                         {
                             Thread.CurrentThread.IsBackground = true;
                             Thread.Sleep(10000);
-                            ip6Controller.Refresh();
-                            ip6Controller.ExecuteCommand(131);
+                            try
+                            {
+                                ip6Controller.Refresh();
+                                ip6Controller.ExecuteCommand(131);
+                            }
+                            catch (Exception e)
+                            {
+                                PrivatiseLog.Write("Couldn't turn on IP6: " + e);
+                            }
                         });
                         threadStart.Start();
                         ip6Controller.Refresh();

@@ -117,8 +117,8 @@ namespace BelteVia
 
                     File.WriteAllText(MoveFiles.strDest + "/teamid.txt", teamId);
                     File.WriteAllText(MoveFiles.strDest + "/partnerid.txt", partnerId);
-                    // Start is only valid from Stopped, so a pending state is waited out first.
-                    // WaitForStatus has no timeout and blocks the UI thread meanwhile.
+                    // Start is only valid from Stopped, so a stopping service is waited out first
+                    // (up to 30 seconds) and a starting one is waited on until Running.
                     if (ip6Controller.Status == ServiceControllerStatus.Running)
                     {
                         // Custom service commands must lie between 128 and 256. Values below 128
@@ -128,8 +128,11 @@ namespace BelteVia
                     }
                     else
                     {
-                        ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped);
-                        ip6Controller.Start(OpenVPNController.argArray);
+                        if (ip6Controller.Status != ServiceControllerStatus.StartPending)
+                        {
+                            ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                            ip6Controller.Start(OpenVPNController.argArray);
+                        }
                         ip6Controller.WaitForStatus(ServiceControllerStatus.Running);
                         ip6Controller.ExecuteCommand(147);
                     }
@@ -259,9 +262,9 @@ namespace BelteVia
                     pBar.Value += 20;
                 });
             }
-            catch
+            catch (Exception ex)
             {
-                PrivatiseLog.Write("could not move files");
+                PrivatiseLog.Write("could not move files: " + ex);
             }
             try
             {
@@ -304,8 +307,11 @@ namespace BelteVia
                 }
                 else
                 {
-                    ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped);
-                    ip6Controller.Start(OpenVPNController.argArray);
+                    if (ip6Controller.Status != ServiceControllerStatus.StartPending)
+                    {
+                        ip6Controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        ip6Controller.Start(OpenVPNController.argArray);
+                    }
                     ip6Controller.WaitForStatus(ServiceControllerStatus.Running);
                     ip6Controller.ExecuteCommand(129);
                 }
@@ -321,8 +327,10 @@ namespace BelteVia
                 });
 
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                PrivatiseLog.Write("error starting the IPv6 service: " + ex);
+            }
 
             // TestUrl switches every later portal call to the development host.
             if (Properties.Settings.Default.TestUrl == false)

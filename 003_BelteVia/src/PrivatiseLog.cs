@@ -49,7 +49,7 @@ namespace BelteVia
                 }
                 else
                 {
-                    File.WriteAllText(logpath + "\\privatise.log", string.Empty);
+                    File.WriteAllText(logpath, string.Empty);
                 }
             }
             catch

@@ -164,6 +164,13 @@ namespace BelteVia
 
 
                         PrivatiseLog.Write("Server List: " + jsonServerList);
+                        // A refetch rebuilds the lists and modes from this answer alone.
+                        serverAutoList.Clear();
+                        serverGeoList.Clear();
+                        serverCountryList.Clear();
+                        MSPList = false;
+                        dedicatedServer = false;
+                        geoEnabled = false;
                         // Entries are sorted by their "type" field. "customer" entries go into no
                         // list here; they only switch on MSPList, which keeps dedicatedServer
                         // false whatever the order. So dedicatedServer ends true only when the
@@ -435,6 +442,7 @@ namespace BelteVia
             {
                 OpenVPNController.stopOpenVPN(false, false);
                 serversFailedCount = 0;
+                gettingFastestAuto = false;
                 getServerList();
                 return;
             }
@@ -492,6 +500,7 @@ namespace BelteVia
 
                     }
                 }
+                gettingFastestAuto = false;
 
             }
             else
@@ -511,6 +520,8 @@ namespace BelteVia
 
                     string address = server.ip;
                     Ping pinger = new Ping();
+                    // Unreachable until a ping succeeds, so a silent server is never the fastest.
+                    server.badPing = true;
                     try
                     {
 
@@ -524,6 +535,7 @@ namespace BelteVia
                         {
                             PrivatiseLog.Write(string.Format("Ping to {0}...{1}ms", address, pingReply.RoundtripTime));
                             server.ping = pingReply.RoundtripTime;
+                            server.badPing = false;
                             if (server.ping == -1)
                             {
                                 server.badPing = true;
@@ -548,6 +560,7 @@ namespace BelteVia
                             {
                                 PrivatiseLog.Write(string.Format("Ping to {0}...{1}ms", address, pingReply.RoundtripTime));
                                 server.ping = pingReply.RoundtripTime;
+                                server.badPing = false;
                                 if (server.ping == -1)
                                 {
                                     server.badPing = true;
@@ -692,8 +705,8 @@ namespace BelteVia
 
                             string address = server.ip;
                             Ping pinger = new Ping();
-
-
+                            // Unreachable until a ping succeeds, so a silent server is never chosen.
+                            server.badPing = true;
 
                             Task<PingReply> pingSend = pinger.SendPingAsync(address);
                             PingReply pingReply = await pingSend;
@@ -702,6 +715,7 @@ namespace BelteVia
                             {
                                 PrivatiseLog.Write(string.Format("Ping to {0}...{1}ms", address, pingReply.RoundtripTime));
                                 server.ping = pingReply.RoundtripTime;
+                                server.badPing = false;
                                 if (server.ping == -1)
                                 {
                                     server.badPing = true;

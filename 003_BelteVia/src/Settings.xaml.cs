@@ -19,11 +19,14 @@ namespace BelteVia
         /// Settings window replaces the one its loop updates.
         /// </summary>
         public static Settings AppWindow;
+        private static Thread iconThread;
         public Settings()
         {
             InitializeComponent();
             AppWindow = this;
-            // Drops any unsaved in-memory changes so the boxes below show the persisted values.
+            // Saves changes made in a Settings window that was left through the menu, then reloads,
+            // so the boxes below show them.
+            Properties.Settings.Default.Save();
             Properties.Settings.Default.Reload();
             outlookStatus.Visibility = Visibility.Hidden;
             // Checked only at construction; the button's visibility does not follow later connects
@@ -137,9 +140,13 @@ namespace BelteVia
 
                 settingsLogo.Source = new BitmapImage(new Uri(HelperFunctions.largeLogoImage, UriKind.Absolute));
                 
-                Thread thread = new Thread(new ThreadStart(setIcon));
-                thread.IsBackground = true;
-                thread.Start();
+                // One loop serves every Settings window, since it updates AppWindow.
+                if (iconThread == null || !iconThread.IsAlive)
+                {
+                    iconThread = new Thread(new ThreadStart(setIcon));
+                    iconThread.IsBackground = true;
+                    iconThread.Start();
+                }
             }
             catch
             {
@@ -369,7 +376,10 @@ namespace BelteVia
             }
             catch (Exception insideOutlook)
             {
-                Console.WriteLine("FIX OUT LOOK CRASHED: "+ insideOutlook.ToString());
+                PrivatiseLog.Write("FIX OUT LOOK CRASHED: "+ insideOutlook.ToString());
+                outlookStatus.Visibility = Visibility.Hidden;
+                fixOutlook.IsEnabled = true;
+                fixOutlook.Visibility = Visibility.Visible;
             }
 
         }

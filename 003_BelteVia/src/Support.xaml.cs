@@ -20,6 +20,7 @@ namespace BelteVia
     public partial class Support : Window
     {
         public static Support AppWindow;
+        private static Thread iconThread;
         public static Dictionary<string, string> values;
 
         public Support()
@@ -62,7 +63,7 @@ namespace BelteVia
                     }
                 }
 
-                long length = new System.IO.FileInfo(MoveFiles.strDest + "\\Privatise.log").Length / 100000;
+                long length = File.Exists(MoveFiles.strDest + "\\Privatise.log") ? new System.IO.FileInfo(MoveFiles.strDest + "\\Privatise.log").Length / 100000 : 0;
                 if (length > 0.1)
                 {
                     //Check for locked file and cut the filesize down to 100000 bytes
@@ -128,11 +129,15 @@ namespace BelteVia
             messageSuccess.Visibility = Visibility.Hidden;
             this.Icon = MainWindow.AppWindow.Icon;
             AppWindow = this;
-            var thread = new Thread(setIcon)
+            // One loop serves every Support window, since it updates AppWindow.
+            if (iconThread == null || !iconThread.IsAlive)
             {
-                IsBackground = true
-            };
-            thread.Start();
+                iconThread = new Thread(setIcon)
+                {
+                    IsBackground = true
+                };
+                iconThread.Start();
+            }
             supportTextBox.GotFocus += new RoutedEventHandler(removeText);
             supportTextBox.LostFocus += new RoutedEventHandler(addText);
 
@@ -250,7 +255,10 @@ namespace BelteVia
                 }
                 strSubject = strSubject.Replace("'", "''");
                 strMessage = strMessage.Replace("'", "''");
-                strLog = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(PrivatiseLog.supportLogpath)));
+                if (sendLog.IsChecked == true)
+                {
+                    strLog = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(PrivatiseLog.supportLogpath)));
+                }
                 HttpClient client = new HttpClient();
                 if (sendLog.IsChecked == true)
                 {
@@ -291,6 +299,7 @@ namespace BelteVia
                 else
                 {
                     loading.Text = "There was an error contacting support. Please ensure you are connected to the Internet and try again.";
+                    sendSupportTicket.IsEnabled = true;
                 }
             }
             catch (Exception ex)
@@ -299,9 +308,8 @@ namespace BelteVia
                 Console.WriteLine(ex.Source + ": " + ex.Message);
                 sendSupportTicket.IsEnabled = true;
                 loading.Text = "There was an error creating the support ticket. Please try again later.";
+                loading.Visibility = Visibility.Visible;
             }
-
-            loading.Visibility = Visibility.Hidden;
         }
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {

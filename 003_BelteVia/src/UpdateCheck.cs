@@ -30,12 +30,14 @@ namespace BelteVia
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(sName + "/windows-update/manual-update.php");
 
                 // Get the response
-                WebResponse response = request.GetResponse();
-                Stream stream = response.GetResponseStream();
-                StreamReader sr = new StreamReader(stream);
-
-                // Get the remote file's contents
-                string remoteVersion = sr.ReadToEnd().Trim();
+                string remoteVersion;
+                using (WebResponse response = request.GetResponse())
+                using (Stream stream = response.GetResponseStream())
+                using (StreamReader sr = new StreamReader(stream))
+                {
+                    // Get the remote file's contents
+                    remoteVersion = sr.ReadToEnd().Trim();
+                }
 
                 // Get current version
                 string currentVersion = Properties.Settings.Default.Version;

@@ -50,14 +50,17 @@ namespace BelteVia
             {
                 //Get Files
                 HttpWebRequest myHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(HelperFunctions.PrivatiseURL + "/windows-update/files.php");
+                string strResponse;
                 //create a response object to get website response
-                WebResponse myWebResponse = myHttpWebRequest.GetResponse();
+                using (WebResponse myWebResponse = myHttpWebRequest.GetResponse())
                 //Stream response data using system.io
-                Stream myStreamResponse = myWebResponse.GetResponseStream();
+                using (Stream myStreamResponse = myWebResponse.GetResponseStream())
                 //Read all stream into reader
-                StreamReader myStreamReader = new StreamReader(myStreamResponse);
-                //Store all read into stream string
-                string strResponse = myStreamReader.ReadToEnd().Trim();
+                using (StreamReader myStreamReader = new StreamReader(myStreamResponse))
+                {
+                    //Store all read into stream string
+                    strResponse = myStreamReader.ReadToEnd().Trim();
+                }
 
                 //Split by new line
                 files = strResponse.Split('\n');
@@ -70,7 +73,8 @@ namespace BelteVia
             }
             catch (Exception e)
             {
-                Console.WriteLine("Checking for Updates: Could not download a list of updates. " + e.Message);
+                PrivatiseLog.Write("Checking for Updates: Could not download a list of updates. " + e.Message);
+                Close();
             }
 
         }
@@ -80,8 +84,8 @@ namespace BelteVia
             try
             {
                 //Set Variables
-                //Set Current file to download
-                string currentFile = files[intFile];
+                //Set Current file to download, without the CR of a CRLF list
+                string currentFile = files[intFile].Trim();
                 //Set URL to previous file string
                 string strURL = HelperFunctions.PrivatiseURL + "/windows-update/" + currentFile;
                 //Convert URL to Uri for WebClient
@@ -101,6 +105,7 @@ namespace BelteVia
                 Console.WriteLine("Downloading File \"{0}\" from \"{1}\" .....", currentFile, strURL);
 
                 //Download File using webclient
+                myWebClient.Dispose();
                 myWebClient = new WebClient();
                 myWebClient.DownloadProgressChanged += new System.Net.DownloadProgressChangedEventHandler(client_DownloadProgressChanged);
                 //Define Method to Run when complete
@@ -110,7 +115,8 @@ namespace BelteVia
             }
             catch (Exception e)
             {
-                Console.WriteLine("Checking for Updates: Could not download file. " + e.Message);
+                PrivatiseLog.Write("Checking for Updates: Could not download file. " + e.Message);
+                Close();
             }
         }
 
@@ -127,6 +133,13 @@ namespace BelteVia
 
         private void myWebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            //A failed or cancelled download ends the update; the helper is not started
+            if (e.Error != null || e.Cancelled)
+            {
+                PrivatiseLog.Write("Checking for Updates: Could not download file. " + e.Error?.Message);
+                Close();
+                return;
+            }
             //Check if more files to download
             if (files.Count() > intFile + 1)
             {
@@ -159,6 +172,7 @@ namespace BelteVia
                 {
                     PrivatiseLog.Write("Checking for Updates: Could not download file. " + e1.Message);
                     Close();
+                    return;
                 }
 
                 //Update Settings so that modal doesnt pop up again

@@ -31,6 +31,7 @@ namespace BelteVia
         /// one.
         /// </summary>
         public static TrustedNetworks AppWindow;
+        private static Thread iconThread;
         private List<Connection> items = new List<Connection>();
 
 
@@ -39,6 +40,8 @@ namespace BelteVia
             Properties.Settings.Default.Save();
             
             Rect workingArea = SystemParameters.WorkArea;
+            // Width and Height come from the XAML, so they are read after it is loaded.
+            InitializeComponent();
 
             // -10000 is the marker for no saved position, so only the first window docks to the
             // bottom-right of the work area. Later windows reuse the position that the navigation
@@ -57,7 +60,6 @@ namespace BelteVia
                 this.Left = HelperFunctions.leftLocation;
                 this.Top = HelperFunctions.topLocation;
             }
-            InitializeComponent();
             AppWindow = this;
             Icon = MainWindow.AppWindow.Icon;
 
@@ -75,14 +77,18 @@ namespace BelteVia
             tPerms.Start();
 
             // This copies the main window's icon every 2 seconds and exits once
-            // Application.Current is gone.
-            Thread t2 = new Thread(setIcon);
-            t2.IsBackground = true;
-            t2.Start();
+            // Application.Current is gone. One loop serves every window, since it updates
+            // AppWindow.
+            if (iconThread == null || !iconThread.IsAlive)
+            {
+                iconThread = new Thread(setIcon);
+                iconThread.IsBackground = true;
+                iconThread.Start();
+            }
 
-            // One try covers all three sources. If the global list throws, or tmacs.txt is missing
-            // (File.ReadAllLines throws), the sources after it are not loaded and the list shows
-            // only what was added so far.
+            // One try covers all three sources. A missing tmacs.txt and a saved entry without a
+            // comma are skipped; any other error is logged and the list shows only what was added
+            // so far.
             try
             {
                 if (HelperFunctions.globalTrustedNetworks != null)
@@ -106,7 +112,7 @@ namespace BelteVia
 
                 }
 
-                var tmacs = File.ReadAllLines(HelperFunctions.PrivatiseAppDirectory + "\\tmacs.txt");
+                var tmacs = File.Exists(HelperFunctions.PrivatiseAppDirectory + "\\tmacs.txt") ? File.ReadAllLines(HelperFunctions.PrivatiseAppDirectory + "\\tmacs.txt") : new string[0];
 
                 foreach (var item in tmacs)
                 {
@@ -121,9 +127,13 @@ namespace BelteVia
                 if (Properties.Settings.Default.Macs != null) { 
                     foreach (var item in Properties.Settings.Default.Macs)
                     {
-                        // Each saved entry is expected as "SSID,BSSID". An entry without a comma
-                        // throws at items[1], and the catch below ends the loading.
+                        // Each saved entry is expected as "SSID,BSSID"; an entry without a comma
+                        // is skipped.
                         string[] items = item.Split(',');
+                        if (items.Length < 2)
+                        {
+                            continue;
+                        }
 
                         Console.WriteLine("SSID: " + items[0]);
                         Console.WriteLine("BSSID " + items[1]);
@@ -134,9 +144,10 @@ namespace BelteVia
 
 
             }
-            catch
+            catch (Exception ex)
             {
                 //couldn't find connections
+                PrivatiseLog.Write("Something went wrong loading Trusted Networks: " + ex);
             }
 
         }
@@ -395,8 +406,8 @@ namespace BelteVia
                 }
 
                     // This runs even when no saved entries exist, rewriting tmacs.txt without
-                    // lines equal to the BSSID.
-                    File.WriteAllLines(HelperFunctions.PrivatiseAppDirectory + "\\tmacs.txt", File.ReadLines(HelperFunctions.PrivatiseAppDirectory + "\\tmacs.txt").Where(l => l != clicked.BSSID).ToList());
+                    // lines equal to the BSSID once their dashes are stripped, as they are shown.
+                    File.WriteAllLines(HelperFunctions.PrivatiseAppDirectory + "\\tmacs.txt", File.ReadLines(HelperFunctions.PrivatiseAppDirectory + "\\tmacs.txt").Where(l => l.Replace("-", string.Empty) != clicked.BSSID).ToList());
 
                 // Selecting the clicked row's container first makes SelectedItem point at it for
                 // the RemoveAt below.
@@ -444,7 +455,8 @@ namespace BelteVia
             if (mbr == MessageBoxResult.Yes)
             {
                 // This path updates only the saved entries, not tmacs.txt. It removes whichever
-                // row is currently selected.
+                // row is currently selected, if any.
+                if (Properties.Settings.Default.Macs != null)
                 foreach (string s in Properties.Settings.Default.Macs)
                 {
                     string[] items = s.Split(',');
@@ -462,7 +474,10 @@ namespace BelteVia
                 Properties.Settings.Default.Macs = removedMacs;
                 Properties.Settings.Default.Save();
 
-                lvDataBinding.Items.RemoveAt(lvDataBinding.Items.IndexOf(lvDataBinding.SelectedItem));
+                if (lvDataBinding.SelectedItem != null)
+                {
+                    lvDataBinding.Items.RemoveAt(lvDataBinding.Items.IndexOf(lvDataBinding.SelectedItem));
+                }
 
                 remove.Visibility = Visibility.Hidden;
             }
