@@ -213,6 +213,11 @@ namespace Privatise.Tests
             MoveFiles.Copy(InDir("new.ovpn"), InDir("old.ovpn"));
 
             Assert.Equal(input, File.ReadAllBytes(InDir("old.ovpn")));
+
+            // A missing input is an error that leaves the output as it was.
+            Assert.Throws<FileNotFoundException>(() => MoveFiles.Copy(InDir("missing.ovpn"), InDir("old.ovpn")));
+            Assert.False(File.Exists(InDir("missing.ovpn")));
+            Assert.Equal(input, File.ReadAllBytes(InDir("old.ovpn")));
         }
 
         [Fact]

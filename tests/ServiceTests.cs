@@ -27,6 +27,29 @@ namespace Privatise.Tests
             RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             ovpnKey = machine.CreateSubKey(@"SOFTWARE\OpenVPN");
             runKey = machine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+            // A CMD.exe that takes a second, then writes the command line it was given.
+            File.WriteAllText(Path.Combine(dir, "CMD.exe"), "#!/bin/sh\nsleep 1\necho \"$*\" > '" + Path.Combine(dir, "cmd.out") + "'\n");
+            Process.Start("chmod", "+x '" + Path.Combine(dir, "CMD.exe") + "'").WaitForExit();
+        }
+
+        /// <summary>Runs the service's call with this test's CMD.exe first on the PATH.</summary>
+        private string Cmd(Action call)
+        {
+            string path = Environment.GetEnvironmentVariable("PATH");
+            lock (typeof(ServiceTests))
+            {
+                Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+                try
+                {
+                    call();
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
+            }
+            string output = Path.Combine(dir, "cmd.out");
+            return File.Exists(output) ? File.ReadAllText(output).Trim() : null;
         }
 
         private static void Invoke(Service1 service, string method, object argument)
@@ -69,6 +92,19 @@ namespace Privatise.Tests
 
             Invoke(service, "OnCustomCommand", 131);
             Assert.True(WaitFor(Path.Combine(dir, "start.out")));
+        }
+
+        [Fact]
+        public void StartingWithoutScriptsEndsTheOldClientBeforeItStartsTheNew()
+        {
+            // The client is started as soon as OnStart has run the taskkill, so that must be over.
+            Assert.Equal("/C taskkill /IM Privatise.exe /F /T", Cmd(() => Invoke(new Service1(), "OnStart", new string[0])));
+        }
+
+        [Fact]
+        public void Command146EndsTheTunnelService()
+        {
+            Assert.Equal("/C taskkill /F /FI SERVICES eq PrivatiseService", Cmd(() => Invoke(Started(), "OnCustomCommand", 146)));
         }
 
         [Fact]
