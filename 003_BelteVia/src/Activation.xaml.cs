@@ -66,7 +66,7 @@ namespace BelteVia
             loading.Visibility = Visibility.Visible;
 
             // Build URL
-            string url = HelperFunctions.PrivatiseURL + "/api/send-link/?un=" + HelperFunctions.username + "&key=YOUR_API_KEY";
+            string url = HelperFunctions.PrivatiseURL + "/api/send-link/?un=" + Uri.EscapeDataString(HelperFunctions.username ?? string.Empty) + "&key=YOUR_API_KEY";
 
             try
             {

@@ -179,9 +179,13 @@ namespace BelteVia
                         foreach (string mac in Properties.Settings.Default.Macs)
                         {
                             // Each entry is comma-separated with the BSSID in the second field,
-                            // compared exactly and case-sensitively; an entry with no comma throws
-                            // into the fallback catch.
+                            // compared exactly and case-sensitively; an entry with no comma is
+                            // skipped.
                             string[] mac_array = mac.Split(',');
+                            if (mac_array.Length < 2)
+                            {
+                                continue;
+                            }
 
                             if (currentBSSID == mac_array[1])
                             {
@@ -215,7 +219,8 @@ namespace BelteVia
                 }
              
                 
-            }catch {
+            }catch (Exception x) {
+                PrivatiseLog.Write("something went wrong with the wireless check " + x);
 
                 try {
                     WlanApi wapi = new WlanApi();

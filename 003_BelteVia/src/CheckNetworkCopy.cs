@@ -131,13 +131,17 @@ namespace BelteVia
                         }
 
                         // Each entry is split on ',' and its second field is compared exactly,
-                        // with no normalising or case folding. An entry without a comma throws,
-                        // which lands in the catch below.
+                        // with no normalising or case folding. An entry without a comma is
+                        // skipped.
                         if (Properties.Settings.Default.Macs != null)
                         {
                             foreach (var item in Properties.Settings.Default.Macs)
                             {
                                 string[] networkMac = item.Split(',');
+                                if (networkMac.Length < 2)
+                                {
+                                    continue;
+                                }
 
                                 if (currentBSSID == networkMac[1])
                                 {

@@ -752,8 +752,8 @@ namespace BelteVia
                 PrivatiseLog.Write("Connecting to OpenVPN");
                 // After a wake-up, the start is retried up to two more times, 2 seconds apart, by
                 // re-entering startOpenVPN with wakeUp true, which reports its own result. The
-                // third failure stops the tunnel,
-                // asks the user to check connectivity and resets wakeUpTries.
+                // third failure stops the tunnel, asks the user to check connectivity and resets
+                // wakeUpTries.
                 if (getResult == false && fromWakeUp == true)
                 {
                         if (wakeUpTries < 2)
