@@ -255,13 +255,10 @@ namespace BelteVia
                 }
                 strSubject = strSubject.Replace("'", "''");
                 strMessage = strMessage.Replace("'", "''");
-                if (sendLog.IsChecked == true)
-                {
-                    strLog = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(PrivatiseLog.supportLogpath)));
-                }
                 HttpClient client = new HttpClient();
                 if (sendLog.IsChecked == true)
                 {
+                    strLog = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(PrivatiseLog.supportLogpath)));
                     values = new Dictionary<string, string>
                     {   { "key", "YOUR_API_KEY" },
                         { "username", HelperFunctions.username },
