@@ -14,7 +14,7 @@ namespace Privatise.Tests
         [Fact]
         public void EveryWindowLoadsAndEachMouseHandlerHasSomethingDrawnToClick()
         {
-            string src = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "003_BelteVia", "src"));
+            string src = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "BelteVia", "src"));
             foreach (string file in Directory.GetFiles(src, "*.xaml"))
             {
                 XElement window = XElement.Load(file);
