@@ -50,11 +50,11 @@ namespace BelteVia
                     }
                 }
                 //VISTA AND ABOVE - USES WLAN
-                WlanApi client = new WlanApi();//WLAN client
+                WlanClient client = new WlanClient();//WLAN client
 
                 // Every interface is recorded, but only the first becomes the default row. With no
                 // wireless interface, index 0 below throws and the catch falls back to cgm.txt.
-                foreach (WlanApi.WlanInterface wlanIface in client.Interfaces)
+                foreach (WlanClient.WlanInterface wlanIface in client.Interfaces)
                 {
                     Wlan.WlanAssociationAttributes connection = wlanIface.CurrentConnection.wlanAssociationAttributes;
                     PhysicalAddress BSSID = connection.Dot11Bssid;

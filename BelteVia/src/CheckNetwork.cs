@@ -118,8 +118,8 @@ namespace BelteVia
             // back to the wired check.
             try {
                 ETHERNET = false;
-                WlanApi wlan = new WlanApi();
-                foreach (WlanApi.WlanInterface wlanIface in wlan.Interfaces)
+                WlanClient wlan = new WlanClient();
+                foreach (WlanClient.WlanInterface wlanIface in wlan.Interfaces)
                 {
                     Wlan.WlanAssociationAttributes wlanConnectionAttributes = wlanIface.CurrentConnection.wlanAssociationAttributes;
                     PhysicalAddress bssid = wlanConnectionAttributes.Dot11Bssid;
@@ -223,11 +223,11 @@ namespace BelteVia
                 PrivatiseLog.Write("something went wrong with the wireless check " + x);
 
                 try {
-                    WlanApi wapi = new WlanApi();
+                    WlanClient wlanClient = new WlanClient();
 
                     Collection<string> colConnectedSsid = new Collection<string>();
                
-                    foreach (WlanApi.WlanInterface wlanIface in wapi.Interfaces)
+                    foreach (WlanClient.WlanInterface wlanIface in wlanClient.Interfaces)
                     {
                         Wlan.Dot11Ssid ssid = wlanIface.CurrentConnection.wlanAssociationAttributes.dot11Ssid;
                         colConnectedSsid.Add(new string(System.Text.Encoding.ASCII.GetChars(

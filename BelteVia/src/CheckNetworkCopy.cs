@@ -73,8 +73,8 @@ namespace BelteVia
                 {
                     HelperFunctions.ETHERNET = false;
 
-                    var wlanClient = new WlanApi();
-                    foreach (WlanApi.WlanInterface wlanIface in wlanClient.Interfaces)
+                    var wlanClient = new WlanClient();
+                    foreach (WlanClient.WlanInterface wlanIface in wlanClient.Interfaces)
                     {
                         Wlan.WlanAssociationAttributes attrs = wlanIface.CurrentConnection.wlanAssociationAttributes;
                         System.Net.NetworkInformation.PhysicalAddress tm = (attrs.Dot11Bssid);
@@ -181,9 +181,9 @@ namespace BelteVia
                     PrivatiseLog.Write("something went wrong with the wireless check " + x.ToString());
                     try
                     {
-                        var wlanClient = new WlanApi();
+                        var wlanClient = new WlanClient();
                         Collection<string> visibleNetworks = new Collection<string>();
-                        foreach (WlanApi.WlanInterface wlanIface in wlanClient.Interfaces)
+                        foreach (WlanClient.WlanInterface wlanIface in wlanClient.Interfaces)
                         {
                             Wlan.Dot11Ssid ssid = wlanIface.CurrentConnection.wlanAssociationAttributes.dot11Ssid;
 

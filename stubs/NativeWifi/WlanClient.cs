@@ -6,12 +6,12 @@ using System.Net.NetworkInformation;
 
 namespace NativeWifi
 {
-    public class WlanApi
+    public class WlanClient
     {
         // ERROR_SERVICE_NOT_ACTIVE, what opening a WLAN handle gives when the service is not running.
         private const int ServiceNotActive = 1062;
 
-        public WlanApi()
+        public WlanClient()
         {
             throw new Win32Exception(ServiceNotActive, "The WLAN service is not running on this machine.");
         }
