@@ -403,7 +403,7 @@ namespace BelteVia
                     }
                     PrivatiseLog.Write("OpenVPN service started successfully");
                     
-                    ip6Controller.ExecuteCommand(130);
+                    ip6Controller.ExecuteCommand((int)ServiceMethods.stopIP6);
                     PrivatiseLog.Write("From Wake Up: " + wakeUp);
                     connectToManagementInterface();
                     // Each session's client.log is appended to client-append.log so earlier runs
@@ -635,7 +635,7 @@ namespace BelteVia
             try
             {
                 PrivatiseLog.Write("stopping IP6");
-                ip6Controller.ExecuteCommand(130);
+                ip6Controller.ExecuteCommand((int)ServiceMethods.stopIP6);
                 
             }
             catch (Exception e)
@@ -822,7 +822,7 @@ namespace BelteVia
                 {
                     PrivatiseLog.Write("Something went wrong with setting the background to white in openvpncontroller.connecttomanagementinterface: " + e);
                 }
-                ip6Controller.ExecuteCommand(130);
+                ip6Controller.ExecuteCommand((int)ServiceMethods.stopIP6);
 
             }
             catch (Exception e)
@@ -1095,7 +1095,7 @@ namespace BelteVia
 
         public static void renewIP()
         {
-            ip6Controller.ExecuteCommand(130);
+            ip6Controller.ExecuteCommand((int)ServiceMethods.stopIP6);
         }
     }
 }
