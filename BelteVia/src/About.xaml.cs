@@ -181,7 +181,7 @@ namespace BelteVia
             // message box.
             if (HelperFunctions.control)
             {
-                MessageBoxResult yesno = MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", MessageBoxButton.OK);
+                MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", MessageBoxButton.OK);
             }
             else
             {

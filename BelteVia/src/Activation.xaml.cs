@@ -78,7 +78,7 @@ namespace BelteVia
 
                     // GetStringAsync throws on a non-success status code, so reaching the next
                     // line means the server answered with success.
-                    var jsonData = await httpClient.GetStringAsync(url);
+                    await httpClient.GetStringAsync(url);
 
                 }
 
@@ -110,7 +110,7 @@ namespace BelteVia
             Console.WriteLine(HelperFunctions.largeLogoImage);
             if (HelperFunctions.control)
             {
-                MessageBoxResult yesno = MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", MessageBoxButton.OK);
+                MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", MessageBoxButton.OK);
             }
             else
             {

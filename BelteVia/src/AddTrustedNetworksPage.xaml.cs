@@ -45,7 +45,7 @@ namespace BelteVia
                         //removal of dashes, so the mac is format is the same dependant on login/logout
                         string output = macRetrieve.Replace("-", string.Empty);
                         Console.WriteLine(output);
-                        _default = new Connection { SSID = "Ethernet", BSSID = output.ToString(), Trusted = "false" };
+                        _default = new Connection { SSID = "Ethernet", BSSID = output, Trusted = "false" };
                         return;
                     }
                 }
@@ -79,7 +79,7 @@ namespace BelteVia
                     //removal of dashes, so the mac is format is the same dependant on login/logout
                     string output = macRetrieve.Replace("-", string.Empty);
                     Console.WriteLine(output);
-                    _default = new Connection { SSID = "Ethernet", BSSID = output.ToString(), Trusted = "false" };
+                    _default = new Connection { SSID = "Ethernet", BSSID = output, Trusted = "false" };
                 }
             }
         }
@@ -195,7 +195,7 @@ namespace BelteVia
             // When the administrator control flag is set, the Settings window is never opened.
             if (HelperFunctions.control)
             {
-                MessageBoxResult result = System.Windows.MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", MessageBoxButton.OK);
+                System.Windows.MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", MessageBoxButton.OK);
             }
             else
             {
@@ -283,7 +283,7 @@ namespace BelteVia
                         {
                             if (netDets.bssid.ToString() == _default.BSSID)
                             {
-                                MessageBoxResult result = Xceed.Wpf.Toolkit.MessageBox.Show("This network has already been added by your administrator as Trusted.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                Xceed.Wpf.Toolkit.MessageBox.Show("This network has already been added by your administrator as Trusted.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return;
                             }
                         }
@@ -292,7 +292,7 @@ namespace BelteVia
                     // This is a substring test on the whole file text, not a per-line comparison.
                     if (File.Exists(macPath) && File.ReadAllText(macPath).Contains(_default.BSSID))
                     {
-                        MessageBoxResult result = Xceed.Wpf.Toolkit.MessageBox.Show("This network is already trusted.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        Xceed.Wpf.Toolkit.MessageBox.Show("This network is already trusted.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
                     MessageBoxResult result1 = Xceed.Wpf.Toolkit.MessageBox.Show("Are you sure you want to add " + _default.SSID + " (" + _default.BSSID + ") to Trusted Networks?", "Privatise", MessageBoxButton.YesNo, MessageBoxImage.Question);
@@ -375,12 +375,12 @@ namespace BelteVia
                     }
                     else
                     {
-                        MessageBoxResult result = Xceed.Wpf.Toolkit.MessageBox.Show("This network is already trusted.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        Xceed.Wpf.Toolkit.MessageBox.Show("This network is already trusted.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }
                 else
                 {
-                    MessageBoxResult result = Xceed.Wpf.Toolkit.MessageBox.Show("Please select the network you'd like to add.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Xceed.Wpf.Toolkit.MessageBox.Show("Please select the network you'd like to add.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 // Trust is re-evaluated whatever the outcome above, including when the user
                 // declined.

@@ -33,7 +33,7 @@ namespace BelteVia
         /// </summary>
         public static void checkNetworkCopy()
         {
-            while (true == true)
+            while (true)
             {
                 try
                 {
@@ -77,7 +77,7 @@ namespace BelteVia
                     foreach (WlanClient.WlanInterface wlanIface in wlanClient.Interfaces)
                     {
                         Wlan.WlanAssociationAttributes attrs = wlanIface.CurrentConnection.wlanAssociationAttributes;
-                        System.Net.NetworkInformation.PhysicalAddress tm = (attrs.Dot11Bssid);
+                        System.Net.NetworkInformation.PhysicalAddress tm = attrs.Dot11Bssid;
                         Wlan.Dot11Ssid ch = wlanIface.CurrentConnection.wlanAssociationAttributes.dot11Ssid;
                         currentBSSID = tm.ToString();
                         // overrideTrusted lasts only while the BSSID is unchanged. A new BSSID

@@ -12,7 +12,7 @@ namespace BelteVia
         public static void checkVPNWithInterface()
         {
             OpenVPNController.client.WriteLine("state");
-            string s = OpenVPNController.client.Read().ToString();
+            string s = OpenVPNController.client.Read();
             Console.WriteLine(s);
             PrivatiseLog.Write("Current state is " + s);
             if (s.Contains("RECONNECTING") && !(reconnectingState))

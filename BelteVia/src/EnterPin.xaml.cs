@@ -113,8 +113,7 @@ namespace BelteVia
         }
         public void increaseProgressBar()
         {
-            int loop = 0;
-            while (loop == 0)
+            while (true)
             {
                 while (complete == false)
                 {

@@ -961,8 +961,6 @@ namespace BelteVia
         /// </summary>
         private void mainButton_MouseEnter(object sender, MouseEventArgs e)
         {
-            Image parentImage = (Image)sender;
-            
             if (connectionStatus == "disconnected")
             {
                 mainButton.Source = new BitmapImage(new Uri("/images/red_button_hover.png", UriKind.Relative));
@@ -980,7 +978,6 @@ namespace BelteVia
 
         private void mainButton_MouseLeave(object sender, MouseEventArgs e)
         {
-            Image parentImage = (Image)sender;
             if (connectionStatus == "disconnected")
             {
                 mainButton.Source = new BitmapImage(new Uri("/images/red_button.png", UriKind.Relative));

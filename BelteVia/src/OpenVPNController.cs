@@ -478,7 +478,7 @@ namespace BelteVia
                 }
                 try
                 {
-                    if (File.Exists((MoveFiles.strDest + "\\wireguard.conf")) == false)
+                    if (File.Exists(MoveFiles.strDest + "\\wireguard.conf") == false)
                     {
                         HelperFunctions.writeNewWireguardConf();
                     }
@@ -582,9 +582,8 @@ namespace BelteVia
                     {
                         outputString = "";
                     }
-                    var output = errorString;
-                    Console.WriteLine(output.Length);
-                    if (output.Length > 0)
+                    Console.WriteLine(errorString.Length);
+                    if (errorString.Length > 0)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {

@@ -528,8 +528,7 @@ namespace BelteVia
 
                         // Servers are pinged one after another with the default timeout of
                         // SendPingAsync, so each silent server adds to the wait.
-                        Task<PingReply> pingSend = pinger.SendPingAsync(address);
-                        PingReply pingReply = await pingSend;
+                        PingReply pingReply = await pinger.SendPingAsync(address);
 
                         if ((pingReply != null) && (pingReply.Status == IPStatus.Success))
                         {
@@ -553,8 +552,7 @@ namespace BelteVia
 
 
                             Thread.Sleep(2000);
-                            Task<PingReply> pingSend = pinger.SendPingAsync(address);
-                            PingReply pingReply = await pingSend;
+                            PingReply pingReply = await pinger.SendPingAsync(address);
 
                             if ((pingReply != null) && (pingReply.Status == IPStatus.Success))
                             {
@@ -708,8 +706,7 @@ namespace BelteVia
                             // Unreachable until a ping succeeds, so a silent server is never chosen.
                             server.badPing = true;
 
-                            Task<PingReply> pingSend = pinger.SendPingAsync(address);
-                            PingReply pingReply = await pingSend;
+                            PingReply pingReply = await pinger.SendPingAsync(address);
 
                             if ((pingReply != null) && (pingReply.Status == IPStatus.Success))
                             {

@@ -143,7 +143,7 @@ namespace BelteVia
                 // One loop serves every Settings window, since it updates AppWindow.
                 if (iconThread == null || !iconThread.IsAlive)
                 {
-                    iconThread = new Thread(new ThreadStart(setIcon));
+                    iconThread = new Thread(setIcon);
                     iconThread.IsBackground = true;
                     iconThread.Start();
                 }
@@ -252,7 +252,7 @@ namespace BelteVia
                     return;
                 }
                 // Invoke blocks this background thread until the UI thread has run the delegate.
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     if (AppWindow.Icon != null)
                     {
@@ -262,7 +262,7 @@ namespace BelteVia
                     {
                         iconLoop = false;
                     }
-                }));
+                });
                 Thread.Sleep(2000);
             }
         }

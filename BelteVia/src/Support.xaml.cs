@@ -172,7 +172,7 @@ namespace BelteVia
             Console.WriteLine(HelperFunctions.largeLogoImage);
             if (HelperFunctions.control)
             {
-                MessageBoxResult messageBoxResult = MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", System.Windows.MessageBoxButton.OK);
+                MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", System.Windows.MessageBoxButton.OK);
             }
             else
             {

@@ -124,11 +124,11 @@ namespace BelteVia
         {
             //Update Progress
             //Set File and total length in bytes
-            double bytesIn = double.Parse(e.BytesReceived.ToString());
-            double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+            double bytesIn = e.BytesReceived;
+            double totalBytes = e.TotalBytesToReceive;
             //Update Percentage
             double percentage = bytesIn / totalBytes * 100;
-            pBar.Value = int.Parse(Math.Truncate(percentage).ToString());
+            pBar.Value = Math.Truncate(percentage);
         }
 
         private void myWebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)

@@ -179,7 +179,7 @@ namespace BelteVia
                 using (var httpClient = new HttpClient())
                 {
                     string url = HelperFunctions.PrivatiseURL + "/api/trusted_networks_permission?un=" + HelperFunctions.username;
-                    var response = httpClient.GetAsync(HelperFunctions.PrivatiseURL + "/api/trusted_networks_permission?un=" + HelperFunctions.username).Result;
+                    var response = httpClient.GetAsync(url).Result;
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -229,7 +229,7 @@ namespace BelteVia
                     }
                     else
                     {
-                        MessageBoxResult m = System.Windows.MessageBox.Show("Something went wrong. Please try to access this page later.", "", MessageBoxButton.OK);
+                        System.Windows.MessageBox.Show("Something went wrong. Please try to access this page later.", "", MessageBoxButton.OK);
 
                         Application.Current.Dispatcher.Invoke(new Action(() => {
                             trusted_subject.Text = "Something Went Wrong.";
@@ -294,7 +294,7 @@ namespace BelteVia
             // While control is set, Settings cannot be opened and this window stays visible.
             if (HelperFunctions.control)
             {
-                MessageBoxResult m = System.Windows.MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", MessageBoxButton.OK);
+                System.Windows.MessageBox.Show("Your Administrator has disabled modifying Privatise settings in order to ensure your security against snooping or DNS hijacking. Please contact your Administrator for more information.", "", MessageBoxButton.OK);
 
             }
             else
@@ -369,7 +369,7 @@ namespace BelteVia
             // stored the row on mouse down, before the button's Click fires.
             if (selected == "(G)")
             {
-                MessageBoxResult result = Xceed.Wpf.Toolkit.MessageBox.Show("This is a global Trusted Network andcan only be removed by the group administrator.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Hand);
+                Xceed.Wpf.Toolkit.MessageBox.Show("This is a global Trusted Network andcan only be removed by the group administrator.", "Privatise", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
 
@@ -397,7 +397,7 @@ namespace BelteVia
                         }
                         else
                         {
-                            removedMacs.Add(s.ToString());
+                            removedMacs.Add(s);
                         }
 
                     }
@@ -466,7 +466,7 @@ namespace BelteVia
                     }
                     else
                     {
-                        removedMacs.Add(s.ToString());
+                        removedMacs.Add(s);
                     }
 
 

@@ -227,7 +227,7 @@ namespace IP6Controller
 
                             string error = process.StandardOutput.ReadToEnd();
                             nameNumber = int.Parse(error.Substring(0, 2)) - 3;
-                            System.IO.File.WriteAllText(localPath + @"\cgm2.txt", (int.Parse(error.Substring(0, 2)) - 3).ToString());
+                            System.IO.File.WriteAllText(localPath + @"\cgm2.txt", nameNumber.ToString());
                         }
                             catch { PrivatiseLog.Write("Something went wrong with opening CMD"); }
 
@@ -248,8 +248,7 @@ namespace IP6Controller
                             string error = process2.StandardOutput.ReadToEnd();
 
 
-                            Regex yes = new Regex(nameNumber.ToString());
-                            Match match = Regex.Match(error, "^(" + yes + "[^\n\r]+)");
+                            Match match = Regex.Match(error, "^(" + nameNumber + "[^\n\r]+)");
                             string test = match.ToString();
 
                             string substring = test.Remove(0, 20).Replace(@":", string.Empty);
@@ -294,7 +293,7 @@ namespace IP6Controller
                         process4.StartInfo = cmdInfo2;
                         process4.Start();
                         string stray = process4.StandardOutput.ReadToEnd();
-                        PrivatiseLog.Write(stray.ToString());
+                        PrivatiseLog.Write(stray);
 
                     Process process5 = new Process();
                         ProcessStartInfo cmdInfo5 = new ProcessStartInfo();
@@ -306,7 +305,7 @@ namespace IP6Controller
                         cmdInfo5.Arguments = "/c netsh interface ipv4 set address \"" + eth_name + "\" static " + staticIP + " 255.255.255.0 " + new_gate;
                         process5.StartInfo = cmdInfo5;
                         process5.Start();
-                        string stray5 = process4.StandardOutput.ReadToEnd();
+                        process4.StandardOutput.ReadToEnd();
 
 
                     Process process6 = new Process();
@@ -350,7 +349,7 @@ namespace IP6Controller
                         }
                         process6.StartInfo = cmdInfo6;
                         process6.Start();
-                        string extra = process6.StandardOutput.ReadToEnd();
+                        process6.StandardOutput.ReadToEnd();
 
 
                     }
@@ -391,7 +390,7 @@ namespace IP6Controller
                         cmdInfo3.Arguments = "/c netsh interface ipv4 set dnsservers \"" + eth_name + "\" dhcp";
                         process2.StartInfo = cmdInfo3;
                         process2.Start();
-                        string stray2 = process.StandardOutput.ReadToEnd();
+                        process.StandardOutput.ReadToEnd();
 
                 }
                     catch (Exception e)

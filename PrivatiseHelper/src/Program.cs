@@ -23,8 +23,7 @@ namespace PrivatiseHelper
             try
             {
                 PrivatiseLog.Write("UPDATE 505: Terminating Host Application");
-                Process[] pr = Process.GetProcesses();
-                foreach(Process process in pr)
+                foreach(Process process in Process.GetProcesses())
                 {
                     if(process.ProcessName == "Privatise.exe" || process.ProcessName == "Privatise" || process.ProcessName == "Privatise Business VPN")
                     {
