@@ -104,16 +104,16 @@ namespace BelteVia
                 {
                     // Both TEAMID and PARTNERID are in the installation due to partner installations
 
-                    string r = teamIDFile as string;
-                    string r2 = partnerIDFile as string;
+                    string teamId = teamIDFile as string;
+                    string partnerId = partnerIDFile as string;
 
                     // Partner registration needs both values to differ from "Default". If either
                     // one equals "Default", the PIN window is shown instead.
-                    if (r != "Default" && r2 != "Default")
+                    if (teamId != "Default" && partnerId != "Default")
                     {
                         try
                         {
-                            HelperFunctions.AddDevice(r, r2);
+                            HelperFunctions.AddDevice(teamId, partnerId);
 
                         }
                         catch (Exception ex)
@@ -132,17 +132,17 @@ namespace BelteVia
 
                         try
                         {
-                            Pin window2 = new Pin();
-                            window2.Show();
-                            if (window2.WindowState == WindowState.Minimized)
+                            Pin pinWindow = new Pin();
+                            pinWindow.Show();
+                            if (pinWindow.WindowState == WindowState.Minimized)
                             {
-                                window2.WindowState = WindowState.Normal;
+                                pinWindow.WindowState = WindowState.Normal;
                             }
                             // Setting Topmost on and then off brings the window to the front
                             // without leaving it always on top.
-                            window2.Topmost = true;
-                            window2.Topmost = false;
-                            window2.Focus();
+                            pinWindow.Topmost = true;
+                            pinWindow.Topmost = false;
+                            pinWindow.Focus();
 
 
                         }
@@ -179,9 +179,9 @@ namespace BelteVia
             ManagementClass mClass = new ManagementClass("win32_processor");
             ManagementObjectCollection moCollection = mClass.GetInstances();
             // Only the first processor's ID is kept.
-            foreach (ManagementObject strManagement in moCollection)
+            foreach (ManagementObject processor in moCollection)
             {
-                HelperFunctions.cpuInfo = strManagement.Properties["processorID"].Value.ToString();
+                HelperFunctions.cpuInfo = processor.Properties["processorID"].Value.ToString();
                 break;
             }
             Console.WriteLine(HelperFunctions.cpuInfo);
@@ -198,12 +198,12 @@ namespace BelteVia
             try
             {
                 HelperFunctions.PrivatiseAppDirExists();
-                Thread likeNoOther = new Thread(MoveFiles.MoveFilesToAppDataAsync);
+                Thread moveFiles = new Thread(MoveFiles.MoveFilesToAppDataAsync);
 
                 // As a background thread it does not keep the process alive on exit. activated is
                 // set right after Start, not when the move finishes.
-                likeNoOther.IsBackground = true;
-                likeNoOther.Start();
+                moveFiles.IsBackground = true;
+                moveFiles.Start();
 
                 HelperFunctions.activated = "5";
             }
@@ -335,10 +335,10 @@ namespace BelteVia
                     AddressChange.AddressListen();
                     // Certificates are fetched on a background thread while the server list loads
                     // on this one.
-                    Thread getCertz = new Thread(HelperFunctions.getCerts);
+                    Thread getCerts = new Thread(HelperFunctions.getCerts);
 
-                    getCertz.IsBackground = true;
-                    getCertz.Start();
+                    getCerts.IsBackground = true;
+                    getCerts.Start();
                     ServerList.getServerList(true);
                     HelperFunctions.checkIfDisconnected();
                     HelperFunctions.createOrChangeTrayIcon("pack://application:,,/images/PrivatiseRed.ico");
@@ -377,7 +377,7 @@ namespace BelteVia
 
         }
 
-        public string GetHardDiskDSerialNumber(string drive)
+        public string GetHardDiskSerialNumber(string drive)
         {
             // A null or empty drive falls back to "C". The letter is given without a colon, so "D"
             // becomes DeviceID="D:".

@@ -288,10 +288,10 @@ namespace BelteVia
 
 
                     string path = PrivatiseAppDirectory + "\\cgm.txt";
-                string tfile = File.Exists(path) ? File.ReadAllText(path) : "";
+                string cgm = File.Exists(path) ? File.ReadAllText(path) : "";
                 // Dashes are removed, so "AA-BB-CC" becomes "AABBCC" before comparison.
-                string tfileR = tfile.Replace("-", string.Empty);
-                Console.WriteLine("TEXT!!" + tfileR);
+                string gatewayMac = cgm.Replace("-", string.Empty);
+                Console.WriteLine("TEXT!!" + gatewayMac);
                 Console.WriteLine("lastbssid: " + lastBSSID);
                 Console.WriteLine("HelperFunctions.overrideTrusted: " + HelperFunctions.overrideTrusted);
 
@@ -307,18 +307,18 @@ namespace BelteVia
                     // override active. The identifier is recorded for the next check.
                     if (lastBSSID == null || lastBSSID == "")
                     {
-                        lastBSSID = tfileR; 
+                        lastBSSID = gatewayMac; 
 
                         if (overrideTrusted)
                         {
                             unTrustedConnect = false;
                         }
                     }
-                    else if (lastBSSID != tfileR)
+                    else if (lastBSSID != gatewayMac)
                     {
                         unTrustedConnect = true;
                         overrideTrusted = false;
-                    }else if (String.Equals(tfileR, lastBSSID))
+                    }else if (String.Equals(gatewayMac, lastBSSID))
                     {
                         if (overrideTrusted)
                         {
@@ -326,7 +326,7 @@ namespace BelteVia
                             Console.WriteLine(unTrustedConnect + " UTConnect");
                         }
                 }
-                    lastBSSID = tfileR;
+                    lastBSSID = gatewayMac;
 
                 }
                 else
@@ -351,11 +351,11 @@ namespace BelteVia
 
                     // The length check is needed because Contains with an empty string is always
                     // true; the match is a substring match on the file text.
-                    if (tfileR.Length > 0 && File.ReadAllText(PrivatiseAppDirectory + "\\tmacs.txt").Contains(tfileR))
+                    if (gatewayMac.Length > 0 && File.ReadAllText(PrivatiseAppDirectory + "\\tmacs.txt").Contains(gatewayMac))
                     {
                         trusted = true;
                         unTrustedConnect = false;
-                        PrivatiseLog.Write("TRUSTED NETWORK: " + tfileR);
+                        PrivatiseLog.Write("TRUSTED NETWORK: " + gatewayMac);
                     }
                 }
                 else
@@ -371,12 +371,12 @@ namespace BelteVia
                         // no case folding.
                         if (n.adapter.ToString() == "ethernet")
                         {
-                            if (tfileR == n.bssid.ToString())
+                            if (gatewayMac == n.bssid.ToString())
                             {
 
                                 Console.WriteLine("trusted checknetwork " + n.bssid.ToString());
-                                Console.WriteLine("trusted  current checknetwork " + tfileR);
-                                PrivatiseLog.Write("TRUSTED NETWORK FOUND: Current BSSID:" + tfileR + " Global BSSID:" + n.bssid.ToString());
+                                Console.WriteLine("trusted  current checknetwork " + gatewayMac);
+                                PrivatiseLog.Write("TRUSTED NETWORK FOUND: Current BSSID:" + gatewayMac + " Global BSSID:" + n.bssid.ToString());
                                 trusted = true;
                                 unTrustedConnect = false;
 

@@ -77,9 +77,9 @@ namespace BelteVia
                     foreach (WlanClient.WlanInterface wlanIface in wlanClient.Interfaces)
                     {
                         Wlan.WlanAssociationAttributes attrs = wlanIface.CurrentConnection.wlanAssociationAttributes;
-                        System.Net.NetworkInformation.PhysicalAddress tm = attrs.Dot11Bssid;
-                        Wlan.Dot11Ssid ch = wlanIface.CurrentConnection.wlanAssociationAttributes.dot11Ssid;
-                        currentBSSID = tm.ToString();
+                        System.Net.NetworkInformation.PhysicalAddress accessPoint = attrs.Dot11Bssid;
+                        Wlan.Dot11Ssid ssid = wlanIface.CurrentConnection.wlanAssociationAttributes.dot11Ssid;
+                        currentBSSID = accessPoint.ToString();
                         // overrideTrusted lasts only while the BSSID is unchanged. A new BSSID
                         // clears it, while the first sighting or the same BSSID keeps the tunnel
                         // from auto-starting.
@@ -258,8 +258,8 @@ namespace BelteVia
 
                     }
                     // Dashes are stripped, so "AA-BB-CC" becomes "AABBCC"; other separators stay.
-                    String g = File.ReadAllText(HelperFunctions.PrivatiseAppDirectory + "\\cgm.txt");
-                    string bssids = g.Replace("-", string.Empty);
+                    String gatewayMac = File.ReadAllText(HelperFunctions.PrivatiseAppDirectory + "\\cgm.txt");
+                    string bssids = gatewayMac.Replace("-", string.Empty);
                     Console.WriteLine("TEXT!!" + bssids);
                     Console.WriteLine("lastbssid: " + lastBSSID);
                     Console.WriteLine("HelperFunctions.overrideTrusted: " + HelperFunctions.overrideTrusted.ToString());

@@ -45,11 +45,11 @@ namespace BelteVia
             error.Text = "";
             error.Visibility = System.Windows.Visibility.Collapsed;
 
-            Thread threadText = new Thread(increaseProgressBar);
-            threadText.IsBackground = true;
-            threadText.Start();
+            Thread progressThread = new Thread(increaseProgressBar);
+            progressThread.IsBackground = true;
+            progressThread.Start();
         }
-        static bool IsValidMailAddress2(string mailAddress)
+        static bool IsValidMailAddress(string mailAddress)
         {
             string theRegex = "^([\\w\\.\\-]+)@([\\w\\-]+)((\\.(\\w){2,3})+)$";
             return System.Text.RegularExpressions.Regex.IsMatch(mailAddress, theRegex);
@@ -69,7 +69,7 @@ namespace BelteVia
 
                 string email = EmailBox.Text;
                 Console.WriteLine("activating: " + email);
-                bool checkValid = IsValidMailAddress2(email);
+                bool checkValid = IsValidMailAddress(email);
                 if (checkValid == false)
                 {
                     error.Text = "Not a valid email address!";

@@ -45,11 +45,11 @@ namespace BelteVia
             error.Text = "";
             error.Visibility = System.Windows.Visibility.Collapsed;
 
-            Thread threadText = new Thread(increaseProgressBar);
-            threadText.IsBackground = true;
-            threadText.Start();
+            Thread progressThread = new Thread(increaseProgressBar);
+            progressThread.IsBackground = true;
+            progressThread.Start();
         }
-        static bool IsValidMailAddress2(string mailAddress)
+        static bool IsValidMailAddress(string mailAddress)
         {
             string theRegex = "^([\\w\\.\\-]+)@([\\w\\-]+)((\\.(\\w){2,3})+)$";
             return System.Text.RegularExpressions.Regex.IsMatch(mailAddress, theRegex);
@@ -66,9 +66,9 @@ namespace BelteVia
                 {
                     pBar.Value += 5;
                 }));
-                string email = EmailBox.Text;
-                Console.WriteLine("activating: " + email);
-                string url = "https://users.vpnportal.example/api/check-device-pin/" + email + "?key=YOUR_API_KEY";
+                string pin = EmailBox.Text;
+                Console.WriteLine("activating: " + pin);
+                string url = "https://users.vpnportal.example/api/check-device-pin/" + pin + "?key=YOUR_API_KEY";
                 Console.WriteLine(url);
                 using (var httpClient = new System.Net.Http.HttpClient())
                 {
@@ -132,9 +132,9 @@ namespace BelteVia
             try 
             { 
                 AddressChange.AddressListen();
-                Thread getCacheThread = new Thread(HelperFunctions.getCerts);
-                getCacheThread.IsBackground = true;
-                getCacheThread.Start();
+                Thread getCerts = new Thread(HelperFunctions.getCerts);
+                getCerts.IsBackground = true;
+                getCerts.Start();
                 ServerList.getServerList(true);
                 HelperFunctions.checkIfDisconnected();
                 HelperFunctions.createOrChangeTrayIcon("pack://application:,,/images/PrivatiseRed.ico");

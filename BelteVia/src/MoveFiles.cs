@@ -22,7 +22,7 @@ namespace BelteVia
         /// </summary>
         public static void MoveFilesToAppDataAsync()
         {
-            string res = "string";
+            string res;
             
             try 
             { 
@@ -157,22 +157,22 @@ namespace BelteVia
                 {
                     // The hashes only detect a difference. Both are formatted the same way as
                     // lowercase hex without dashes, so equal strings mean equal digests.
-                    string md51 = string.Empty;
-                    string md52 = string.Empty;
+                    string sourceHash = string.Empty;
+                    string destHash = string.Empty;
                     using (var md5 = System.Security.Cryptography.MD5.Create())
                     {
                         using (var stream = System.IO.File.OpenRead(strSource + res))
                         {
                             var hash = md5.ComputeHash(stream);
-                            md51 = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+                            sourceHash = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
                         }
                         using (var stream = System.IO.File.OpenRead(strDest + res))
                         {
                             var hash = md5.ComputeHash(stream);
-                            md52 = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+                            destHash = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
                         }
 
-                        if (!md51.Equals(md52))
+                        if (!sourceHash.Equals(destHash))
                         {
                             // Overwrite must be true here because the target is known to exist.
                             File.Copy(strSource + res, strDest + res, true);
@@ -185,22 +185,22 @@ namespace BelteVia
                     File.Copy(strSource + res, strDest + res);
                 else
                 {
-                    string md51 = string.Empty;
-                    string md52 = string.Empty;
+                    string sourceHash = string.Empty;
+                    string destHash = string.Empty;
                     using (var md5 = System.Security.Cryptography.MD5.Create())
                     {
                         using (var stream = System.IO.File.OpenRead(strSource + res))
                         {
                             var hash = md5.ComputeHash(stream);
-                            md51 = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+                            sourceHash = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
                         }
                         using (var stream = System.IO.File.OpenRead(strDest + res))
                         {
                             var hash = md5.ComputeHash(stream);
-                            md52 = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+                            destHash = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
                         }
 
-                        if (!md51.Equals(md52))
+                        if (!sourceHash.Equals(destHash))
                         {
                             File.Copy(strSource + res, strDest + res, true);
                         }

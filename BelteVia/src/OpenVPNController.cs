@@ -76,9 +76,9 @@ namespace BelteVia
                     File.Copy((MoveFiles.strSource + strFile), MoveFiles.strDest + strFile);
                 }
 
-                bool controlLogIsEmpty;
-                controlLogIsEmpty = HelperFunctions.IsTextFileEmpty(MoveFiles.strDest + "/username.txt");
-                if (controlLogIsEmpty == true)
+                bool usernameIsEmpty;
+                usernameIsEmpty = HelperFunctions.IsTextFileEmpty(MoveFiles.strDest + "/username.txt");
+                if (usernameIsEmpty == true)
                 {
                     string strFile = "\\username.txt";
                     File.Delete(MoveFiles.strDest + strFile);
@@ -482,10 +482,10 @@ namespace BelteVia
                     {
                         HelperFunctions.writeNewWireguardConf();
                     }
-                    long length2 = new System.IO.FileInfo(@"C:\ProgramData\Privatise\wireguard_public.key").Length;
+                    long publicKeyLength = new System.IO.FileInfo(@"C:\ProgramData\Privatise\wireguard_public.key").Length;
                     // An empty public key file is taken as incomplete key generation. Both keys
                     // are deleted together so getKeys produces a matching pair.
-                    if (length2 == 0)
+                    if (publicKeyLength == 0)
                     {
                         File.Delete(@"C:\ProgramData\Privatise\wireguard_public.key");
                         File.Delete(@"C:\ProgramData\Privatise\wireguard_private.key");
@@ -551,32 +551,32 @@ namespace BelteVia
                     {
                         PrivatiseLog.Write("Something went wrong installing wireguard tunnel " + e);
                     }
-                    Process pingProcess = new Process();
-                    ProcessStartInfo pingInfo = new ProcessStartInfo();
+                    Process wgProcess = new Process();
+                    ProcessStartInfo wgInfo = new ProcessStartInfo();
                     // Redirecting the output streams requires UseShellExecute to be false.
-                    pingInfo.UseShellExecute = false;
-                    pingInfo.CreateNoWindow = true;
-                    pingInfo.RedirectStandardError = true;
-                    pingInfo.RedirectStandardOutput = true;
-                    pingInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    pingInfo.FileName = "CMD.exe";
-                    pingInfo.Arguments = "/c wg";
-                    pingProcess.StartInfo = pingInfo;
-                    pingProcess.Start();
+                    wgInfo.UseShellExecute = false;
+                    wgInfo.CreateNoWindow = true;
+                    wgInfo.RedirectStandardError = true;
+                    wgInfo.RedirectStandardOutput = true;
+                    wgInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    wgInfo.FileName = "CMD.exe";
+                    wgInfo.Arguments = "/c wg";
+                    wgProcess.StartInfo = wgInfo;
+                    wgProcess.Start();
 
                     string errorString;
-                    if (pingProcess.StandardError != null)
+                    if (wgProcess.StandardError != null)
                     {
-                        errorString = pingProcess.StandardError.ReadToEnd().Trim();
+                        errorString = wgProcess.StandardError.ReadToEnd().Trim();
                     }
                     else
                     {
                         errorString = "";
                     }
                     string outputString;
-                    if (pingProcess.StandardOutput != null)
+                    if (wgProcess.StandardOutput != null)
                     {
-                        outputString = pingProcess.StandardOutput.ReadToEnd().Trim();
+                        outputString = wgProcess.StandardOutput.ReadToEnd().Trim();
                     }
                     else
                     {

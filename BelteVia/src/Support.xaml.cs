@@ -26,7 +26,7 @@ namespace BelteVia
         public Support()
         {
             //Copy and Delete Log Files
-            var BCDConvert = new System.Windows.Media.BrushConverter();
+            var brushConverter = new System.Windows.Media.BrushConverter();
             try
             {
                 Directory.CreateDirectory(MoveFiles.strDest + "\\logs");
@@ -122,7 +122,7 @@ namespace BelteVia
 
             InitializeComponent();
 
-            sendSupportTicket.Background = (Brush)BCDConvert.ConvertFrom("#fbb03b");
+            sendSupportTicket.Background = (Brush)brushConverter.ConvertFrom("#fbb03b");
             this.Left = HelperFunctions.leftLocation;
             this.Top = HelperFunctions.topLocation;
             supportTextBox.Text = "Enter your question here...";
@@ -225,8 +225,8 @@ namespace BelteVia
             HelperFunctions.leftLocation = this.Left;
             HelperFunctions.largeLogoImage = MainWindow.AppWindow.largeLogo.Source.ToString();
             Console.WriteLine(HelperFunctions.largeLogoImage);
-            var incompatibleWindow = new TrustedNetworks();
-            incompatibleWindow.Show();
+            var trustedNetworksWindow = new TrustedNetworks();
+            trustedNetworksWindow.Show();
             this.Hide();
         }
 

@@ -20,7 +20,7 @@ namespace BelteVia
     public partial class TrustedNetworks : Window
     {
 
-        public static bool receivedPermissons = false;
+        public static bool receivedPermissions = false;
         /// <summary>
         /// Shared by all instances and set by each mouse press in the list; both remove paths read
         /// it.
@@ -63,7 +63,7 @@ namespace BelteVia
             AppWindow = this;
             Icon = MainWindow.AppWindow.Icon;
 
-            receivedPermissons = false;
+            receivedPermissions = false;
             // The list and Add button stay hidden until checkPermissions decides, so nothing can
             // be changed before the answer.
             trusted_subject.Text = "Checking Permissions...";
@@ -72,9 +72,9 @@ namespace BelteVia
             this.trustedNetworks.Visibility = Visibility.Hidden;
             // The blocking HTTP call runs off the UI thread. The background flag keeps it from
             // holding the process open on exit.
-            Thread tPerms = new Thread(checkPermissions);
-            tPerms.IsBackground = true;
-            tPerms.Start();
+            Thread permissionsThread = new Thread(checkPermissions);
+            permissionsThread.IsBackground = true;
+            permissionsThread.Start();
 
             // This copies the main window's icon every 2 seconds and exits once
             // Application.Current is gone. One loop serves every window, since it updates

@@ -225,8 +225,8 @@ namespace IP6Controller
                             process.StartInfo = startInfo;
                             process.Start();
 
-                            string error = process.StandardOutput.ReadToEnd();
-                            nameNumber = int.Parse(error.Substring(0, 2)) - 3;
+                            string output = process.StandardOutput.ReadToEnd();
+                            nameNumber = int.Parse(output.Substring(0, 2)) - 3;
                             System.IO.File.WriteAllText(localPath + @"\cgm2.txt", nameNumber.ToString());
                         }
                             catch { PrivatiseLog.Write("Something went wrong with opening CMD"); }
@@ -245,15 +245,15 @@ namespace IP6Controller
                             process2.StartInfo = startInfo2;
                             process2.Start();
 
-                            string error = process2.StandardOutput.ReadToEnd();
+                            string output = process2.StandardOutput.ReadToEnd();
 
 
-                            Match match = Regex.Match(error, "^(" + nameNumber + "[^\n\r]+)");
-                            string test = match.ToString();
+                            Match match = Regex.Match(output, "^(" + nameNumber + "[^\n\r]+)");
+                            string line = match.ToString();
 
-                            string substring = test.Remove(0, 20).Replace(@":", string.Empty);
+                            string tapName = line.Remove(0, 20).Replace(@":", string.Empty);
 
-                            System.IO.File.WriteAllText(localPath + @"\tapName.txt", substring);
+                            System.IO.File.WriteAllText(localPath + @"\tapName.txt", tapName);
 
                             // Write out staticIP
                             Process process3 = new Process();
@@ -263,13 +263,13 @@ namespace IP6Controller
                             startInfo3.WindowStyle = ProcessWindowStyle.Hidden;
                             startInfo3.RedirectStandardOutput = true;
                             startInfo3.FileName = "C:\\Windows\\System32\\cmd.exe";
-                            startInfo3.Arguments = "/c netsh interface ipv4 show address \"" + substring + "\" | findstr \"IP Address\" ";
+                            startInfo3.Arguments = "/c netsh interface ipv4 show address \"" + tapName + "\" | findstr \"IP Address\" ";
                             process3.StartInfo = startInfo3;
                             process3.Start();
 
-                            string error2 = process3.StandardOutput.ReadToEnd().Replace(" ", "").Remove(0, 9).Replace(@":", string.Empty);
+                            string tapAddress = process3.StandardOutput.ReadToEnd().Replace(" ", "").Remove(0, 9).Replace(@":", string.Empty);
 
-                            System.IO.File.WriteAllText(localPath + @"\cgm3.txt", error2);
+                            System.IO.File.WriteAllText(localPath + @"\cgm3.txt", tapAddress);
                         } 
                             catch { PrivatiseLog.Write("Something went wrong with opening CMD"); break; }
 
@@ -292,8 +292,8 @@ namespace IP6Controller
                         cmdInfo2.Arguments = "/C netsh interface ipv4 set address \"" + eth_name + "\" static " + staticIP + " 255.255.255.0 " + new_gate;
                         process4.StartInfo = cmdInfo2;
                         process4.Start();
-                        string stray = process4.StandardOutput.ReadToEnd();
-                        PrivatiseLog.Write(stray);
+                        string netshOutput = process4.StandardOutput.ReadToEnd();
+                        PrivatiseLog.Write(netshOutput);
 
                     Process process5 = new Process();
                         ProcessStartInfo cmdInfo5 = new ProcessStartInfo();
@@ -379,7 +379,7 @@ namespace IP6Controller
                         cmdInfo2.Arguments = "/c netsh interface ipv4 set address \"" + eth_name + "\" dhcp";
                         process.StartInfo = cmdInfo2;
                         process.Start();
-                        string stray = process.StandardOutput.ReadToEnd();
+                        process.StandardOutput.ReadToEnd();
                         Process process2 = new Process();
                         ProcessStartInfo cmdInfo3 = new ProcessStartInfo();
                         cmdInfo3.UseShellExecute = false;
